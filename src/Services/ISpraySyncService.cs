@@ -3,11 +3,16 @@ using ZENVIRIX.MAUIMobile.Models;
 namespace ZENVIRIX.MAUIMobile.Services
 {
     /// <summary>
+    /// Per-session uploader for the Spray Assistant.
     /// Contract for sending a finished spray session and its fixes; true means the upload
     /// succeeded.
     /// </summary>
     public interface ISpraySyncService
     {
+        /// <summary>
+        /// Returns false on failure instead of throwing, so the caller decides whether to keep the
+        /// session and retry.
+        /// </summary>
         Task<bool> TryUploadAsync(SpraySessionRecord session, IReadOnlyList<SprayFixRecord> fixes);
     }
 

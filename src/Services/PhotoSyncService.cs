@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using ZENVIRIX.MAUIMobile.Models;
-using ZENVIRIX.MAUIMobile.Services.Api;
 using Microsoft.Maui.Networking;
 
 namespace ZENVIRIX.MAUIMobile.Services;
@@ -28,7 +27,7 @@ public class PhotoSyncService {
     /// </summary>
     public async Task<bool> HasPendingPhotosAsync() => (await _store.GetPendingPhotosAsync()).Count > 0;
 
-    public async Task<bool> TrySyncOneAsync(PendingPhotoUpload photo, bool allowMeteredSync) {
+    public async Task<bool> TrySyncOneAsync(PendingPhotoUpload photo, bool allowMeteredSync = false) {
         if (!_session.IsLoggedIn) return false;
 
         // Any connection without a WiFi profile counts as metered, including no connection at all.
@@ -81,7 +80,7 @@ public class PhotoSyncService {
     /// Photos upload one after another; a failed photo does not stop the rest, and results are not
     /// reported.
     /// </summary>
-    public async Task SyncAllPendingAsync(bool allowMeteredSync) {
+    public async Task SyncAllPendingAsync(bool allowMeteredSync = false) {
         if (!_session.IsLoggedIn) return;
         IReadOnlyList<PendingPhotoUpload> pending = await _store.GetPendingPhotosAsync();
         foreach (PendingPhotoUpload photo in pending)

@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 using ZENVIRIX.MAUIMobile.Models;
-using ZENVIRIX.MAUIMobile.Services.Api;
 
 namespace ZENVIRIX.MAUIMobile.Services;
 

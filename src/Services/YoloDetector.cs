@@ -82,7 +82,7 @@ namespace ZENVIRIX.MAUIMobile.Services
 
         }
 
-        public async Task<List<Detection>> DetectAsync(byte[] jpegData, CameraPreview? preview)
+        public async Task<List<Detection>> DetectAsync(byte[] jpegData, CameraPreview? preview = null)
         {
             // Everything that touches _session, _sw, or the pixel buffer runs on the pool
             // thread, one frame at a time.

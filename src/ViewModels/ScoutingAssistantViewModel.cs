@@ -278,7 +278,7 @@ public class ScoutingAssistantViewModel : INotifyPropertyChanged
         int? damageType, int? damageCount,
         string customText, int? customCount,
         double? fruitSize, int? fruitCount,
-        double? moisture, double? ec)
+        double? moisture = null, double? ec = null)
     {
         // Coordinates are stored as invariant-culture strings, so the decimal separator stays a
         // dot whatever the device locale. They are null when there is no fix yet.

@@ -1,8 +1,3 @@
-using ZENVIRIX.MAUIMobile.Services.Api;
-using ZENVIRIX.MAUIMobile.Services.Api.Models;
-using ZENVIRIX.MAUIMobile.Services.Ble;
-using ZENVIRIX.MAUIMobile.Services.Debug;
-using ZENVIRIX.MAUIMobile.Services.Farm.Db;
 using System.Collections.Concurrent;
 using Microsoft.Maui.Controls;
 using Color = Microsoft.Maui.Graphics.Color;

@@ -53,7 +53,7 @@ public partial class PumpHouseAssistantPage : BaseContentPage
 
     private async Task LoadAsync()
     {
-        var (data, isLive) = await _dataService.GetScheduleAsync(farmId: 1);
+        var (data, isLive) = await _dataService.GetScheduleAsync(days: 1);
         // A null result means neither live nor cached data exists; clearing the list shows the
         // empty view.
         if (data == null)

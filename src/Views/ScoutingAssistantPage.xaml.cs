@@ -127,7 +127,7 @@ public partial class ScoutingAssistantPage : BaseContentPage
         var result = await Services.PhotoCaptureHelper.CapturePhotoAsync("ScoutingPhotos");
         // Null means no photo was captured, so nothing is queued.
         if (result is null) return;
-        await _vm.AddStandalonePhotoAsync(result.Value.LocalPath, result.Value.Filename);
+        await _vm.AddStandalonePhotoAsync(result.Value.FilePath, result.Value.FileName);
         UpdateStats();
     }
 }

@@ -59,9 +59,9 @@ public partial class ScoutingRecordEntryPage : BaseContentPage
         var syncId = await _vm.SaveRecordAsync(
             fieldId: field.Id,
             fieldName: field.Name,
-            insectTypeId: insectTypeId,
+            insectType: insectTypeId,
             insectCount: ParseIntOrNull(InsectCountEntry.Text),
-            damageTypeId: damageTypeId,
+            damageType: damageTypeId,
             damageCount: ParseIntOrNull(DamageCountEntry.Text),
             customText: string.IsNullOrWhiteSpace(CustomTextEntry.Text) ? null : CustomTextEntry.Text,
             customCount: ParseIntOrNull(CustomCountEntry.Text),
