@@ -301,6 +301,54 @@ namespace ZENVIRIX.MAUIMobile.Services
             return union <= 0 ? 0 : inter / union;
         }
 
+        private const float ConfidenceThreshold = 0.25f;
+        private const float NmsIoUThreshold = 0.45f;
+
+        /// <summary>
+        /// Decodes the raw output into avocado boxes in letterboxed 640x640 input pixels (what
+        /// UnLetterbox expects). Channel-first [1, 4+classes, N] is the anchor-free layout
+        /// (cx, cy, w, h, class scores); row layout [1, N, 5+classes] carries an objectness score
+        /// before the classes. Scores outside 0..1 are logits and go through Sigmoid. A box is kept
+        /// when its best class is the avocado and its confidence reaches the threshold, then greedy
+        /// NMS drops any box overlapping a stronger kept one by more than the IoU threshold.
+        /// </summary>
+        internal List<Detection> Postprocess(Tensor<float> output, int imgW, int imgH)
+        {
+            var dims = output.Dimensions;
+            bool channelFirst = dims[1] < dims[2];
+            int features = channelFirst ? dims[1] : dims[2];
+            int count = channelFirst ? dims[2] : dims[1];
+            int firstClass = channelFirst ? 4 : 5;
+            float At(int i, int f) => channelFirst ? output[0, f, i] : output[0, i, f];
+
+            bool logits = false;
+            for (int i = 0; i < count && !logits; i++)
+                for (int f = 4; f < features; f++)
+                    if (At(i, f) < 0f || At(i, f) > 1f) { logits = true; break; }
+            float Score(int i, int f) => logits ? Sigmoid(At(i, f)) : At(i, f);
+
+            var candidates = new List<Detection>();
+            for (int i = 0; i < count; i++)
+            {
+                int best = firstClass;
+                for (int f = firstClass + 1; f < features; f++)
+                    if (At(i, f) > At(i, best)) best = f;
+                if (best - firstClass != AvocadoClass) continue;
+
+                float conf = Score(i, best) * (channelFirst ? 1f : Score(i, 4));
+                if (conf < ConfidenceThreshold) continue;
+
+                float cx = At(i, 0), cy = At(i, 1), w = At(i, 2), h = At(i, 3);
+                candidates.Add(new Detection { Rect = new RectF(cx - w / 2, cy - h / 2, w, h), Confidence = conf, Label = "avocado" });
+            }
+
+            var kept = new List<Detection>();
+            foreach (var d in candidates.OrderByDescending(c => c.Confidence))
+                if (kept.All(k => IoU(k.Rect, d.Rect) <= NmsIoUThreshold))
+                    kept.Add(d);
+            return kept;
+        }
+
 
         /// <summary>
         /// Same pipeline as DetectAsync but with no orientation step, no semaphore and no timing.
