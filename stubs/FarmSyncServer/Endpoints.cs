@@ -36,5 +36,13 @@ public static partial class Endpoints
                 : Results.Unauthorized());
 
         app.MapGet("/api/app/latest-version", () => state.Seed.LatestVersion);
+
+        app.MapReferenceEndpoints(state);
+        app.MapSprayEndpoints(state);
+        app.MapScoutingEndpoints(state);
+        app.MapMoistureEndpoints(state);
+        app.MapFuelEndpoints(state);
+        app.MapFieldWorkEndpoints(state);
+        app.MapAttendanceEndpoints(state);
     }
 }
