@@ -143,9 +143,8 @@ public class ScoutingAssistantViewModel : INotifyPropertyChanged
         var pending = await _store.GetPendingPhotosAsync();
         PhotosQueuedCount = pending.Count;
         // These sync calls are not awaited, so they run in the background while initialisation
-        // returns.
-        _syncService.SyncAllPendingAsync();
-        _photoSyncService.SyncAllPendingAsync();
+        // returns; photos follow the records, so a record's photo finds its server id.
+        _syncService.SyncAllPendingAsync().ContinueWith(_ => _photoSyncService.SyncAllPendingAsync());
     }
 
     public void Teardown()

@@ -15,15 +15,17 @@ public sealed class FarmSyncServerHost : IAsyncDisposable
 
     /// <summary>
     /// Starts the stand-in. Without "--urls" it listens on a free loopback port; the URL it got is
-    /// in <see cref="Url"/>. Tests and stubs/MauiHost start it in-process this way.
+    /// in <see cref="Url"/>. Tests and stubs/MauiHost start it in-process this way; given the
+    /// <paramref name="state"/> of a stopped one, it comes back with that farm and its sign-ins.
     /// </summary>
-    public static async Task<FarmSyncServerHost> StartAsync(string[]? args = null, string? dataFile = null)
+    public static async Task<FarmSyncServerHost> StartAsync(string[]? args = null, string? dataFile = null,
+        FarmState? state = null)
     {
         args ??= [];
         var builder = WebApplication.CreateSlimBuilder(args);
         builder.Logging.ClearProviders();
         if (builder.Configuration["urls"] is null) builder.WebHost.UseUrls("http://127.0.0.1:0");
-        var state = FarmState.Load(dataFile ?? Path.Combine(AppContext.BaseDirectory, "farm.json"));
+        state ??= FarmState.Load(dataFile ?? Path.Combine(AppContext.BaseDirectory, "farm.json"));
         builder.Services.AddSingleton(state);
 
         var app = builder.Build();
