@@ -1,0 +1,185 @@
+using FarmSyncServer;
+using Platform = MauiHost.Platform;
+using ZENVIRIX.MAUIMobile.Models;
+using ZENVIRIX.MAUIMobile.Services;
+using ZENVIRIX.MAUIMobile.ViewModels;
+
+namespace ZENVIRIX.MAUIMobile.Tests;
+
+/// <summary>
+/// The rules the spray job rests on: SprayAssistantViewModel with the services MauiProgram gives it,
+/// on the host's UI thread, against the FarmSync stand-in in-process. Fixes come from a GPS source
+/// put in through the app's own seam, SprayGpsService.UseSourceAsync.
+/// </summary>
+[Collection("Host")]
+public class SprayTests : IAsyncLifetime
+{
+    // Block 101 "A1 Hass" of the stand-in's farm, ~167 m north-south.
+    static readonly List<(double Lat, double Lon)> Block101 =
+        [(-23.83, 30.16), (-23.83, 30.162), (-23.8315, 30.162), (-23.8315, 30.16)];
+
+    sealed class Network : DelegatingHandler
+    {
+        public bool Down;
+        public Network() : base(new HttpClientHandler()) { }
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            Down ? throw new HttpRequestException("network down") : base.SendAsync(request, ct);
+    }
+
+    sealed class FixFeed : IGpsSource
+    {
+        public event EventHandler<SprayGpsFix>? FixReceived;
+        public event EventHandler<string>? StatusChanged;
+        public Task<bool> StartAsync() { StatusChanged?.Invoke(this, "Test GPS"); return Task.FromResult(true); }
+        public void Stop() { }
+        public void Send(SprayGpsFix fix) => FixReceived?.Invoke(this, fix);
+    }
+
+    FarmSyncServerHost _server = null!;
+    readonly Network _network = new();
+    readonly FixFeed _feed = new();
+    FarmSyncSessionService _session = null!;
+    LocalDataStore _store = null!;
+    SprayAssistantViewModel _vm = null!;
+    string _dataFolder = "";
+    DateTimeOffset _clock = DateTimeOffset.UtcNow;
+    double _lat = -23.8314;
+
+    public async Task InitializeAsync()
+    {
+        _dataFolder = Path.Combine(Path.GetTempPath(), "spray-" + Guid.NewGuid().ToString("N"));
+        Platform.Install(_dataFolder);
+        SQLitePCL.Batteries_V2.Init();
+        _server = await FarmSyncServerHost.StartAsync();
+        var api = new FarmSyncApiClient(new HttpClient(_network));
+        _session = new FarmSyncSessionService(api);
+        _store = new LocalDataStore();
+        var gps = new SprayGpsService();
+        await gps.UseSourceAsync(_feed);
+        _vm = new SprayAssistantViewModel(gps, _store, new FarmSyncSpraySyncService(api, _session, _store))
+        {
+            SprayWidthM = 12, LitersPerHa = 200, TankSizeL = 600, SelectedBlockBoundary = Block101,
+        };
+        await Platform.Ui.InvokeAsync(() => { if (Application.Current == null) _ = new Application(); });
+    }
+
+    public async Task DisposeAsync()
+    {
+        await Platform.Ui.InvokeAsync(_vm.Teardown);
+        await _server.DisposeAsync();
+    }
+
+    Task OnUi(Func<Task> work) => Platform.Ui.InvokeAsync(work);
+
+    async Task StartStopAsync()
+    {
+        await Platform.Ui.InvokeAsync(() => _vm.StartStopCommand.Execute(null));
+        await Platform.Ui.SettleAsync(TimeSpan.FromSeconds(10));
+    }
+
+    /// <summary>Drives north from the block's south edge, 2 m a second.</summary>
+    async Task DriveAsync(int fixes)
+    {
+        await Platform.Ui.InvokeAsync(() =>
+        {
+            for (int i = 0; i < fixes; i++)
+            {
+                _lat += 2 / 111_320.0;
+                _clock = _clock.AddSeconds(1);
+                _feed.Send(new SprayGpsFix
+                {
+                    Timestamp = _clock, Latitude = _lat, Longitude = 30.161, SpeedKmh = 7.2, HeadingDeg = 0, AccuracyMeters = 3,
+                });
+            }
+        });
+        await Platform.Ui.SettleAsync(TimeSpan.FromSeconds(5));
+    }
+
+    [Fact]
+    public async Task StartNeedsEquipment_AreaIsCoverageTimesWidth_TankCountsFromTheLastRefill_NoCoverageWhilePaused()
+    {
+        await OnUi(_vm.InitializeAsync);
+        await StartStopAsync();
+        Assert.False(_vm.IsSpraying);
+        Assert.Contains("Pick equipment", _vm.ValidationMessage);
+        Assert.Empty(await _store.GetUnsyncedSessionsAsync());
+
+        _vm.SelectedEquipmentId = 2;
+        await StartStopAsync();
+        Assert.True(_vm.IsSpraying);
+        Assert.False(_vm.HasValidationMessage);
+        await DriveAsync(50);
+
+        var meters = GeoPolygon.PolylineLength(_vm.CoveragePath);
+        Assert.InRange(meters, 80, 100);
+        var ha = meters * 12 / 10000;
+        Assert.Equal($"{ha:F2} ha", _vm.AreaLabel);
+        Assert.Equal($"{600 - ha * 200:F0} L remaining", _vm.RemainingLabel);
+        Assert.Equal((600 - ha * 200) / 6, _vm.TankPercent, 6);
+
+        await Platform.Ui.InvokeAsync(() => _vm.RefillCommand.Execute(null));
+        Assert.Equal("600 L remaining", _vm.RemainingLabel);
+
+        await Platform.Ui.InvokeAsync(() => _vm.PauseResumeCommand.Execute(null));
+        Assert.Equal("PAUSED", _vm.StatusPillLabel);
+        await DriveAsync(10);
+        Assert.Equal(meters, GeoPolygon.PolylineLength(_vm.CoveragePath));
+        Assert.Equal("600 L remaining", _vm.RemainingLabel);
+    }
+
+    [Fact]
+    public async Task FinishOnlyForAStoppedSession_ThenItIsSentAndCanBeEdited()
+    {
+        Assert.True(await _session.LoginAsync(_server.Url, "admin", "admin123", rememberMe: false));
+        _vm.SelectedEquipmentId = 2;
+        _vm.SelectedApplicationId = 601;
+        await OnUi(_vm.InitializeAsync);
+        Assert.False(_vm.CanFinishApplication);
+
+        await StartStopAsync();
+        await DriveAsync(20);
+        Assert.False(_vm.CanFinishApplication);
+        await OnUi(() => _vm.FinishFieldAsync(2, 1, 3));
+        Assert.Empty(_server.State.ApplicationFinishes);
+
+        await StartStopAsync();
+        Assert.Equal("Synced to FarmSync", _vm.LastSyncStatusLabel);
+        Assert.True(_vm.CanFinishApplication);
+        Assert.False(_vm.CanEditFinishedApplication);
+        Assert.Equal(_vm.AreaLabel, _vm.FinishAreaLabel);
+        Assert.Equal(2, _vm.FinishPrefillEquipmentId);
+
+        await OnUi(() => _vm.FinishFieldAsync(2, 1, 3));
+        var finish = Assert.Single(_server.State.ApplicationFinishes.Values);
+        Assert.Equal((601L, 2L, 1L, 3), (finish.ApplicationId, finish.EquipmentId!.Value, finish.OperatorId!.Value, finish.WeatherConditions!.Value));
+        Assert.False(_vm.CanFinishApplication);
+        Assert.True(_vm.CanEditFinishedApplication);
+        Assert.Equal(3, _vm.FinishPrefillWeather);
+    }
+
+    [Fact]
+    public async Task UploadThatFailedAtStop_IsSentWhenTheAssistantOpensAgain()
+    {
+        Assert.True(await _session.LoginAsync(_server.Url, "admin", "admin123", rememberMe: false));
+        _vm.SelectedEquipmentId = 2;
+        await OnUi(_vm.InitializeAsync);
+        await StartStopAsync();
+        await DriveAsync(20);
+        _network.Down = true;
+        await StartStopAsync();
+
+        Assert.StartsWith("Sync failed", _vm.LastSyncStatusLabel);
+        Assert.Empty(_server.State.LocationFixes);
+        var session = Assert.Single(await _store.GetUnsyncedSessionsAsync());
+        var logged = (await _store.GetFixesForSessionAsync(session.Id)).Count;
+        Assert.Contains($"{logged} pts queued", _vm.OfflineLabel);
+
+        _network.Down = false;
+        await Platform.Ui.InvokeAsync(_vm.Teardown);
+        await OnUi(_vm.InitializeAsync);
+        for (int i = 0; i < 100 && (await _store.GetUnsyncedSessionsAsync()).Count > 0; i++) await Task.Delay(50);
+
+        Assert.Empty(await _store.GetUnsyncedSessionsAsync());
+        Assert.Equal(logged, _server.State.LocationFixes.Count);
+    }
+}
