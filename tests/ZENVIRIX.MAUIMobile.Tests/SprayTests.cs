@@ -128,7 +128,7 @@ public class SprayTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task FinishOnlyForAStoppedSession_ThenItIsSentAndCanBeEdited()
+    public async Task FinishOnlyForAStoppedSession_AFailedFinishIsRetried_ThenItCanBeEdited()
     {
         Assert.True(await _session.LoginAsync(_server.Url, "admin", "admin123", rememberMe: false));
         _vm.SelectedEquipmentId = 2;
@@ -149,7 +149,16 @@ public class SprayTests : IAsyncLifetime
         Assert.Equal(_vm.AreaLabel, _vm.FinishAreaLabel);
         Assert.Equal(2, _vm.FinishPrefillEquipmentId);
 
+        // The session is already synced; a finish that fails to send must still be retried.
+        _network.Down = true;
         await OnUi(() => _vm.FinishFieldAsync(2, 1, 3));
+        Assert.StartsWith("Sync failed", _vm.LastSyncStatusLabel);
+        Assert.Empty(_server.State.ApplicationFinishes);
+        _network.Down = false;
+        await Platform.Ui.InvokeAsync(_vm.Teardown);
+        await OnUi(_vm.InitializeAsync);
+        for (int i = 0; i < 100 && _server.State.ApplicationFinishes.IsEmpty; i++) await Task.Delay(50);
+
         var finish = Assert.Single(_server.State.ApplicationFinishes.Values);
         Assert.Equal((601L, 2L, 1L, 3), (finish.ApplicationId, finish.EquipmentId!.Value, finish.OperatorId!.Value, finish.WeatherConditions!.Value));
         Assert.False(_vm.CanFinishApplication);
