@@ -52,6 +52,22 @@ namespace ZENVIRIX.MAUIMobile.Views
             string.Join(";", lines.Select(l => $"{l.Left}={l.Right}={l.RightColor.ToArgbHex()}"));
     }
 
+    /// <summary>
+    /// Display state for one station card; rebuilt on every render, so no change notification.
+    /// </summary>
+    public class StationCardVm
+    {
+        public string Name { get; set; } = "";
+        public string Subtitle { get; set; } = "";
+        public string Status { get; set; } = "";
+        public Color StatusColor { get; set; } = AppColors.Gray;
+        public string ErrorText { get; set; } = "";
+        public bool HasError { get; set; }
+        public string AlarmText { get; set; } = "";
+        public bool HasAlarms { get; set; }
+        public List<LineVm> Lines { get; } = [];
+    }
+
     public class LineVm
     {
         public string Left { get; set; } = "";
