@@ -36,5 +36,12 @@ public static partial class Endpoints
                 : Results.Unauthorized());
 
         app.MapGet("/api/app/latest-version", () => state.Seed.LatestVersion);
+
+        app.MapIrrigationEndpoints(state);
+        app.MapFertigationEndpoints(state);
+        app.MapAlarmEndpoints(state);
+        app.MapStationEndpoints(state);
+        app.MapWeatherEndpoints(state);
+        app.MapLiveHub(state);
     }
 }

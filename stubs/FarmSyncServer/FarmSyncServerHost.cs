@@ -25,6 +25,7 @@ public sealed class FarmSyncServerHost : IAsyncDisposable
         if (builder.Configuration["urls"] is null) builder.WebHost.UseUrls("http://127.0.0.1:0");
         var state = FarmState.Load(dataFile ?? Path.Combine(AppContext.BaseDirectory, "farm.json"));
         builder.Services.AddSingleton(state);
+        builder.Services.AddSignalR();
 
         var app = builder.Build();
         // Every call but sign-in, the version check and the weather icons needs a known token.
