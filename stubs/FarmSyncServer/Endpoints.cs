@@ -37,6 +37,13 @@ public static partial class Endpoints
 
         app.MapGet("/api/app/latest-version", () => state.Seed.LatestVersion);
 
+        app.MapReferenceEndpoints(state);
+        app.MapSprayEndpoints(state);
+        app.MapScoutingEndpoints(state);
+        app.MapMoistureEndpoints(state);
+        app.MapFuelEndpoints(state);
+        app.MapFieldWorkEndpoints(state);
+        app.MapAttendanceEndpoints(state);
         app.MapIrrigationEndpoints(state);
         app.MapFertigationEndpoints(state);
         app.MapAlarmEndpoints(state);
