@@ -44,5 +44,11 @@ public static partial class Endpoints
         app.MapFuelEndpoints(state);
         app.MapFieldWorkEndpoints(state);
         app.MapAttendanceEndpoints(state);
+        app.MapIrrigationEndpoints(state);
+        app.MapFertigationEndpoints(state);
+        app.MapAlarmEndpoints(state);
+        app.MapStationEndpoints(state);
+        app.MapWeatherEndpoints(state);
+        app.MapLiveHub(state);
     }
 }
