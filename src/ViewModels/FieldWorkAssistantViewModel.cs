@@ -447,6 +447,8 @@ public class FieldWorkAssistantViewModel : INotifyPropertyChanged
         OnPropertyChanged(nameof(IsTracking));
         OnPropertyChanged(nameof(StartStopLabel));
         OnPropertyChanged(nameof(StartStopColor));
+        OnPropertyChanged(nameof(StatusPillLabel));
+        OnPropertyChanged(nameof(StatusPillColor));
         OnPropertyChanged(nameof(SetupEnabled));
         OnPropertyChanged(nameof(ShowWorkMode));
         OnPropertyChanged(nameof(ShowSimpleView));
@@ -760,7 +762,7 @@ public class FieldWorkAssistantViewModel : INotifyPropertyChanged
         var elapsed = DateTime.UtcNow - _startedAtUtc;
         // TotalHours is used for the hour field so sessions past a day keep counting up instead of
         // wrapping.
-        ElapsedLabel = elapsed.Hours > 0
+        ElapsedLabel = elapsed.TotalHours >= 1
             ? $"{(int)elapsed.TotalHours:D2}:{elapsed.Minutes:D2}:{elapsed.Seconds:D2}"
             : $"{elapsed.Minutes:D2}:{elapsed.Seconds:D2}";
     }

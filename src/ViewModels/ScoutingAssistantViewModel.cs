@@ -264,7 +264,7 @@ public class ScoutingAssistantViewModel : INotifyPropertyChanged
         var e = DateTime.UtcNow - _walkStartUtc;
         // TotalHours is used so walks longer than a day keep counting up, for example 26:03:09,
         // while walks under an hour show only minutes and seconds.
-        ElapsedLabel = e.Hours > 0
+        ElapsedLabel = e.TotalHours >= 1
             ? $"{(int)e.TotalHours:D2}:{e.Minutes:D2}:{e.Seconds:D2}"
             : $"{e.Minutes:D2}:{e.Seconds:D2}";
     }
