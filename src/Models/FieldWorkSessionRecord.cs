@@ -35,16 +35,14 @@ namespace ZENVIRIX.MAUIMobile.Models
         // Server-side ActivityID once the activity has been posted to the server. Null
         // while we're still offline (the row and any follow-up records are queued).
         public long? ServerActivityId { get; set; }
-        // True once the user has pressed End (locally or, on next sync, remotely).
+        // True once the activity end (EndedAtUtc) has reached the server.
         public bool ActivityEnded { get; set; }
         public DateTime StartedAtUtc { get; set; }
         /// <summary>
         /// EndedAtUtc stays null until the activity is ended.
         /// </summary>
         public DateTime? EndedAtUtc { get; set; }
-        // True only when activity-start has been confirmed by the server. Field-done and
-        // activity-end sync separately, so this flag alone doesn't tell us whether the
-        // whole conversation is flushed.
+        // True once the activity start, every fix and the activity end have reached the server.
         public bool Synced { get; set; }
     }
 }
