@@ -96,7 +96,7 @@ public partial class ClockPage : ContentPage
                         // With no detector the box is never set, so a match alone counts as a face
                         // being present.
                         UpdateSeen(r.Box is not null || (!_face.HasDetector && r.Match is not null), r.Match?.EmployeeID);
-                        if (_holdEmployeeId != 0) await HandleHoldAsync(r, faceSeen: true);
+                        if (_holdEmployeeId != 0) await HandleHoldAsync(r, faceSeen: r.Match?.EmployeeID == _holdEmployeeId);
                         else HandleAutoRecognise(r);
                     }
                 }
