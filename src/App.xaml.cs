@@ -9,14 +9,14 @@ namespace ZENVIRIX.MAUIMobile;
 public partial class App : Application
 {
     // THIS IS THE CONSTRUCTOR THAT RUNS FIRST (cold start)
-    public App(Views.LoginPage loginPage)
+    public App(IServiceProvider services)
     {
-        // Must run before any page is assigned so merged colour and style resources exist when the
-        // page renders.
+        // Must run before any page is created so merged colour and style resources exist when the
+        // page loads its XAML.
         InitializeComponent();
 
         // INSTANTLY open the login page. No waiting.
-        MainPage = loginPage;
+        MainPage = services.GetRequiredService<Views.LoginPage>();
     }
 
     protected override Window CreateWindow(IActivationState activationState)

@@ -27,15 +27,15 @@ namespace ZENVIRIX.MAUIMobile.Services
                 return true;
             }
 
-            var status = await Permissions.RequestAsync<Permissions.LocationWhenInUse>();
-            if (status != PermissionStatus.Granted)
-            {
-                StatusChanged?.Invoke(this, "Location permission denied");
-                return false;
-            }
-
             try
             {
+                var status = await Permissions.RequestAsync<Permissions.LocationWhenInUse>();
+                if (status != PermissionStatus.Granted)
+                {
+                    StatusChanged?.Invoke(this, "Location permission denied");
+                    return false;
+                }
+
                 Geolocation.Default.LocationChanged += OnLocationChanged;
                 // Subscribes before listening starts; on a device without a GPS fix the
                 // LocationChanged handler simply never fires.
