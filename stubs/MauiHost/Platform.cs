@@ -39,7 +39,7 @@ public static class Platform
             PreferencesFile.Load(Path.Combine(DataFolder, "preferences.json"));
             SecureFile.Load(Path.Combine(DataFolder, "securestorage.json"));
             NextPhoto = null;
-            Network.Online = true;
+            Network.Reset();
             if (_ui != null) return;
 
             _ui = new UiThread();
@@ -183,6 +183,13 @@ sealed class HostConnectivity : IConnectivity
             var args = new ConnectivityChangedEventArgs(NetworkAccess, ConnectionProfiles);
             Platform.Ui.Dispatch(() => ConnectivityChanged?.Invoke(this, args));
         }
+    }
+
+    /// <summary>Wi-Fi on, and no listeners left from an app run before.</summary>
+    public void Reset()
+    {
+        _online = true;
+        ConnectivityChanged = null;
     }
 
     public NetworkAccess NetworkAccess => _online ? NetworkAccess.Internet : NetworkAccess.None;

@@ -8,11 +8,14 @@ public sealed class UiThread : SynchronizationContext, IDispatcher, IDispatcherP
 {
     readonly BlockingCollection<Action> _queue = new();
     readonly Thread _thread;
-    int _busy, _operations;
+    int _busy, _operations, _generation;
     long _lastWork = Environment.TickCount64;
 
     /// <summary>Exceptions that escaped app code run on this thread (on a phone, a crash).</summary>
     public event Action<Exception>? Unhandled;
+
+    /// <summary>Runs on this thread each time the queue runs dry (the host redraws then).</summary>
+    public event Action? Idle;
 
     public UiThread()
     {
@@ -28,7 +31,10 @@ public sealed class UiThread : SynchronizationContext, IDispatcher, IDispatcherP
             Interlocked.Exchange(ref _busy, 1);
             try { work(); }
             catch (Exception e) { Unhandled?.Invoke(e); }
-            finally { _lastWork = Environment.TickCount64; Interlocked.Exchange(ref _busy, 0); }
+            finally { _lastWork = Environment.TickCount64; }
+            if (_queue.Count == 0)
+                try { Idle?.Invoke(); } catch (Exception e) { Unhandled?.Invoke(e); }
+            Interlocked.Exchange(ref _busy, 0);
         }
     }
 
@@ -43,6 +49,9 @@ public sealed class UiThread : SynchronizationContext, IDispatcher, IDispatcherP
     }
 
     public IDispatcherTimer CreateTimer() => new Timer(this);
+
+    /// <summary>The app has ended (its process would be gone): its timers stop ticking.</summary>
+    public void StopTimers() => Interlocked.Increment(ref _generation);
 
     public IDispatcher GetForCurrentThread() => this;
 
@@ -103,8 +112,10 @@ public sealed class UiThread : SynchronizationContext, IDispatcher, IDispatcherP
             Stop();
             var period = Interval <= TimeSpan.Zero ? TimeSpan.FromMilliseconds(1) : Interval;
             System.Threading.Timer? timer = null;
+            var generation = ui._generation;
             timer = new System.Threading.Timer(_ => ui.Dispatch(() =>
             {
+                if (generation != ui._generation) Stop();
                 if (_timer != timer) return;
                 if (!IsRepeating) Stop();
                 Tick?.Invoke(this, EventArgs.Empty);
