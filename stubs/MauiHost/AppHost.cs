@@ -19,6 +19,7 @@ public sealed partial class AppHost : IAsyncDisposable
     static readonly PropertyInfo IsPlatformEnabled = typeof(VisualElement).GetProperty("IsPlatformEnabled", Internal)!;
     static readonly MethodInfo SendAppearing = typeof(Page).GetMethod("SendAppearing", Internal, Type.EmptyTypes)!;
     static readonly MethodInfo SendDisappearing = typeof(Page).GetMethod("SendDisappearing", Internal, Type.EmptyTypes)!;
+    static readonly MethodInfo FlushPendingActions = typeof(Page).GetMethod("FlushPendingActions", Internal)!;
 
     FarmSyncServerHost? _server;
     readonly List<string> _said = new();
@@ -122,7 +123,9 @@ public sealed partial class AppHost : IAsyncDisposable
         }
         foreach (var element in now.Where(_loaded.Add))
         {
-            IsPlatformEnabled.SetValue(element, true);   // as when the renderer attaches it (pending alerts go out)
+            IsPlatformEnabled.SetValue(element, true);   // as when the renderer attaches it
+            // Alerts asked for before that wait on the page (MAUI sends them at its first NavigatedTo only).
+            if (element is Page p) FlushPendingActions.Invoke(p, [p, null]);
             SendLoaded.Invoke(element, null);
         }
         if (root != null && !root.HasAppeared()) SendAppearing.Invoke(root, null);

@@ -39,12 +39,17 @@ public class HomeJobTests : HostJobTest
     }
 
     [Fact]
-    public async Task Home_ForcedTvShowsTheTiles()
+    public async Task Home_ForcedTvShowsTheTiles_AGuardedPageOutsideTvModeIsRefused()
     {
         Preferences.Set(TvMode.ForceKey, true);
         await RestartAppAsync();
         var screen = await SignInAsync();
         foreach (var (_, title) in TvMode.Tiles) Assert.Contains($"[button {title}]", screen);
+
+        screen = await Do("go //StartPage/ScoutingAssistantPage");
+        Assert.Contains("-- dialog: No access: You don't have access to Scouting Assistant", screen);
+        screen = await Do("answer OK");
+        Assert.Contains("(StartPage)", screen);
     }
 
     [Fact]
