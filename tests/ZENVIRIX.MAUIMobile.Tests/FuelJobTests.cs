@@ -11,7 +11,7 @@ public class FuelJobTests : HostJobTest
     public async Task Fuel_StartRunsThePump_StatusPollsUntilStop()
     {
         await SignInAsync();
-        var screen = await Do("go //StartPage/FuelAssistantPage", "pick ActivityTypePicker = Spraying",
+        var screen = await Do("menu", "tap Assistants", "tap Fuel", "pick ActivityTypePicker = Spraying",
             "pick EquipmentPicker = Tractor NH TD5", "pick TankPicker = Main diesel tank (64%)");
         Assert.Contains("TANK LEVEL\n64%", screen);
 

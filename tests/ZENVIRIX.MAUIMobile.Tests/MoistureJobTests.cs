@@ -8,7 +8,7 @@ public class MoistureJobTests : HostJobTest
     public async Task Moisture_BlockMatchedOnTheServer_ReadingSubmitted_OfflineReadingSentWhenThePageNextAppears()
     {
         await SignInAsync();
-        var screen = await Do("go //StartPage/MoistureCapturePage", "gps -23.8307 30.1610");
+        var screen = await Do("menu", "tap Activities", "tap Moisture Capture", "gps -23.8307 30.1610");
         Assert.Contains("AUTO-MATCHED FIELD\nA1 Hass\n3 moisture sensor(s) here", screen);
         screen = await Do("type ValueEntry = 31.5", "tap Capture Reading");
         Assert.Contains("Captured for A1 Hass - synced", screen);

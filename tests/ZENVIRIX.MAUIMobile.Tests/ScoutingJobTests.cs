@@ -11,7 +11,7 @@ public class ScoutingJobTests : HostJobTest
     public async Task Scouting_GpsPicksTheField_RecordWithItsPhotoAndAStandalonePhotoUploaded()
     {
         await SignInAsync();
-        var screen = await Do("go //StartPage/ScoutingAssistantPage", "tap Log Scouting Record");
+        var screen = await Do("menu", "tap Assistants", "tap Scouting", "tap Log Scouting Record");
         Assert.Contains("-- dialog: Select a field:", screen);
 
         // Two fixes in a row inside block A1 pick it; the first alone does not.
