@@ -1,9 +1,16 @@
 using FarmSyncServer;
+using MauiHost;
+using Microsoft.Extensions.DependencyInjection;
 using ZENVIRIX.MAUIMobile.Models;
 using ZENVIRIX.MAUIMobile.Services;
+using ZENVIRIX.MAUIMobile.ViewModels;
 
 namespace ZENVIRIX.MAUIMobile.Tests;
 
+/// <summary>
+/// The field-work job through the page in stubs/MauiHost, and the sync rules it rests on, against the
+/// FarmSync stand-in in-process.
+/// </summary>
 [Collection("Host")]
 public class FieldWorkTests
 {
@@ -44,6 +51,53 @@ public class FieldWorkTests
                 SpeedKmh = 8, IsSpraying = true,
             });
         return session;
+    }
+
+    [Fact]
+    public async Task Job_TrackAFieldFromTheMenu_ReachesTheServer()
+    {
+        await using var server = await FarmSyncServerHost.StartAsync();
+        await using var app = await AppHost.StartAsync(Path.Combine(Path.GetTempPath(), "fieldwork-" + Guid.NewGuid().ToString("N")), server.Url);
+        var vm = app.Services.GetRequiredService<FieldWorkAssistantViewModel>();
+        Task<T> Read<T>(Func<T> value) => MauiHost.Platform.Ui.InvokeAsync(value);
+        var lat = -23.8302;
+        async Task<string> DriveAsync(int fixes, double heading)
+        {
+            // 0.6 m a fix along block 101's west side (lon 30.1605), slow enough for the app's jump filter.
+            for (var i = 0; i < fixes; i++, lat += heading == 180 ? -5.4e-6 : 5.4e-6)
+                await Read(() => app.Gps.Fix(lat, 30.1605, 8, heading));
+            return await app.SendAsync("screen");
+        }
+
+        foreach (var command in new[] { "type Username = admin", "type Password = admin123", "tap Sign In", "menu", "tap Assistants" })
+            await app.SendAsync(command);
+        Assert.Contains("(FieldWorkAssistantPage)", await app.SendAsync("tap Field Work"));
+        foreach (var command in new[] { "pick EquipmentPicker = Tractor JD 5075E", "pick FieldPicker = A1 Hass",
+                     "type WorkingWidthEntry = 6", "type BinCapacityEntry = 100", "type RatePerHaEntry = 50" })
+            await app.SendAsync(command);
+        Assert.Contains("\nTRACKING\n", await app.SendAsync("tap START TRACKING"));
+
+        // Inside the field the page turns to work mode; coverage and the bin follow the drive.
+        Assert.Contains("[MapViewWork]", await DriveAsync(60, 180));
+        var area = await Read(() => vm.AreaCoveredHa);
+        Assert.True(area > 0.015);
+        Assert.True(await Read(() => vm.BinPercent) < 100);
+
+        await app.SendAsync("tap WORK OFF");
+        await DriveAsync(20, 180);
+        Assert.Equal(area, await Read(() => vm.AreaCoveredHa));
+        await app.SendAsync("tap WORK ON");
+        await DriveAsync(20, 0);
+        Assert.True(await Read(() => vm.AreaCoveredHa) > area);
+        Assert.Contains("100 kg remaining", await app.SendAsync("tap Refill Bin"));
+
+        await app.SendAsync("tap STOP");
+        Assert.Contains("Synced to FarmSync", await app.SendAsync("wait until Synced to FarmSync"));
+        var activity = Assert.Single(server.State.EquipmentActivities.Values);
+        Assert.Equal(101, activity.BlockId);
+        Assert.NotNull(activity.EndedAt);
+        Assert.True(server.State.LocationFixes.Count >= 2);
+        Assert.All(server.State.LocationFixes.Values, f => Assert.Equal(1, f.EquipmentId));
     }
 
     [Fact]
