@@ -1,11 +1,13 @@
 using System.Reflection;
-using FarmSyncServer;
 using ZENVIRIX.MAUIMobile.Models;
 using ZENVIRIX.MAUIMobile.Services;
 
 namespace ZENVIRIX.MAUIMobile.Tests;
 
-/// <summary>The home page's other jobs, through the pages; and the auto-sync's rule on connection changes.</summary>
+/// <summary>
+/// The home page's other jobs, through the pages, and the auto-sync's rule on connection changes
+/// (its upload when Wi-Fi returns runs in ScoutingJobTests).
+/// </summary>
 [Collection("Host")]
 public class HomeJobTests : HostJobTest
 {
@@ -25,17 +27,6 @@ public class HomeJobTests : HostJobTest
         screen = await App.ScreenAsync();
         Assert.Contains("[on] SyncOnMobileDataSwitch", screen);
         Assert.DoesNotContain("is available", screen);
-    }
-
-    [Fact]
-    public async Task Home_PhotoQueuedOffline_AutoSyncUploadsItWhenWiFiReturns()
-    {
-        await SignInAsync();
-        var screen = await Do("go //StartPage/ScoutingAssistantPage", "offline", "photo " + Jpeg(), "tap 📷");
-        Assert.Contains("PHOTOS QUEUED\n1", screen);
-        Assert.Empty(Server.State.Photos);
-        await Do("online");
-        Assert.Single(Server.State.Photos);
     }
 
     [Fact]
