@@ -231,7 +231,7 @@ sealed class HostMediaPicker : IMediaPicker
         var file = Platform.NextPhoto;
         Platform.NextPhoto = null;
         Platform.Say(file == null ? "MediaPicker: cancelled (no photo set)" : $"MediaPicker returned {file}");
-        return Task.FromResult(file == null ? null : new FileResult(Path.GetFullPath(file), "image/jpeg"));
+        return Task.FromResult(file == null ? null : ReadableFile.For(Path.GetFullPath(file), "image/jpeg"));
     }
 
     public Task<FileResult?> PickPhotoAsync(MediaPickerOptions? options = null) => Next();
