@@ -162,6 +162,8 @@ public class SprayAssistantViewModel : INotifyPropertyChanged
         if (!IsSpraying && _mapSetup != (SelectedApplicationId, SelectedBlockExternalRef))
             ResetMapState();
         _mapSetup = (SelectedApplicationId, SelectedBlockExternalRef);
+        // A refused Start's message belongs to that visit; the setup may have changed since.
+        ValidationMessage = null;
 
         // Recount leftover unsynced fixes so the offline banner is accurate on reopen.
         _offlineQueuedCount = 0;

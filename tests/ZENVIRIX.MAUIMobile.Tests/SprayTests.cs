@@ -3,6 +3,7 @@ using Platform = MauiHost.Platform;
 using ZENVIRIX.MAUIMobile.Models;
 using ZENVIRIX.MAUIMobile.Services;
 using ZENVIRIX.MAUIMobile.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace ZENVIRIX.MAUIMobile.Tests;
 
@@ -190,5 +191,76 @@ public class SprayTests : IAsyncLifetime
 
         Assert.Empty(await _store.GetUnsyncedSessionsAsync());
         Assert.Equal(logged, _server.State.LocationFixes.Count);
+    }
+}
+
+/// <summary>The spray job through the real pages, run by stubs/MauiHost against the FarmSync stand-in.</summary>
+[Collection("Host")]
+public class SprayJobTests
+{
+    [Fact]
+    public async Task SprayFromTheMenu_NeedsEquipment_RecordsADriveAcrossTheBlock_StopUploads_FinishReachesTheServer()
+    {
+        var data = Path.Combine(Path.GetTempPath(), "spray-job-" + Guid.NewGuid().ToString("N"));
+        await using var server = await FarmSyncServerHost.StartAsync();
+        var host = await MauiHost.AppHost.StartAsync(data, server.Url);
+        try
+        {
+            await host.SendAsync("type Username = admin");
+            await host.SendAsync("type Password = admin123");
+            await host.SendAsync("tap Sign In");
+            await host.SendAsync("menu");
+            await host.SendAsync("tap Assistants");
+            Assert.Contains("(SpraySetupPage)", await host.SendAsync("tap Spray"));
+            await host.SendAsync("pick InstructionPicker = Copper cover spray - anthracnose (Copper oxychloride 850 WP)");
+
+            // Block A2 has no equipment named on its application: Start is refused.
+            await host.SendAsync("pick BlockPicker = A2 Fuerte (3.6 ha)");
+            Assert.Contains("(SprayAssistantPage)", await host.SendAsync("tap Start Spraying Session →"));
+            var screen = await host.SendAsync("tap START SPRAYING");
+            Assert.Contains("Pick equipment before starting", screen);
+            Assert.Contains("STOPPED", screen);
+            var store = host.Services.GetRequiredService<LocalDataStore>();
+            Assert.Empty(await store.GetUnsyncedSessionsAsync());
+
+            // Block A1's application names the sprayer, which the setup page preselects.
+            await host.SendAsync("back");
+            await host.SendAsync("pick BlockPicker = A1 Hass (3.4 ha)");
+            await host.SendAsync("tap Start Spraying Session →");
+            screen = await host.SendAsync("tap START SPRAYING");
+            Assert.Contains("SPRAYING", screen);
+            Assert.Contains("600 L remaining", screen);
+            Assert.Contains("0.00 ha", screen);
+
+            // North into the block in 0.6 m steps: the fixes come quickly, and GpsSmoother drops one
+            // that lies over 60 km/h from its smoothed position (at least 0.1 s apart).
+            for (int i = 1; i <= 60; i++)
+                screen = await host.SendAsync($"gps {-23.8314 + i * 0.6 / 111_320:F7} 30.161 7.2 0");
+            Assert.Contains("% of pass 0", screen);
+            Assert.DoesNotContain("0.00 ha", screen);
+            Assert.DoesNotContain("600 L remaining", screen);
+            var vm = host.Services.GetRequiredService<SprayAssistantViewModel>();
+            Assert.Equal(4, vm.FieldBoundaryLocal.Count);
+            Assert.Equal(5, vm.GuideLines.Count);
+            Assert.True(vm.CoveragePath.Count > 10);
+
+            await host.SendAsync("tap STOP");
+            screen = await host.SendAsync("answer Stop");
+            Assert.Contains("Synced to FarmSync", screen);
+            Assert.NotEmpty(server.State.LocationFixes);
+            Assert.All(server.State.LocationFixes.Values, f => Assert.Equal(2, f.EquipmentId));
+
+            Assert.Contains("(FinishSprayFieldPage)", await host.SendAsync("tap Finish field"));
+            await host.SendAsync("pick OperatorPicker = Sipho Mokoena");
+            await host.SendAsync("pick WeatherPicker = Windy");
+            Assert.Contains("Edit finished field", await host.SendAsync("tap Confirm & Finish"));
+            var finish = Assert.Single(server.State.ApplicationFinishes.Values);
+            Assert.Equal((601L, 2L, 1L, 5), (finish.ApplicationId, finish.EquipmentId!.Value, finish.OperatorId!.Value, finish.WeatherConditions!.Value));
+        }
+        finally
+        {
+            await host.DisposeAsync();
+            Directory.Delete(data, recursive: true);
+        }
     }
 }
