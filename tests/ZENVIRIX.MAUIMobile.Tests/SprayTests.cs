@@ -9,8 +9,8 @@ namespace ZENVIRIX.MAUIMobile.Tests;
 
 /// <summary>
 /// The rules the spray job rests on: SprayAssistantViewModel with the services MauiProgram gives it,
-/// on the host's UI thread, against the FarmSync stand-in in-process. Fixes come from a GPS source
-/// put in through the app's own seam, SprayGpsService.UseSourceAsync.
+/// on the host's UI thread, against the FarmSync stand-in in-process. Fixes come from the host's GPS
+/// device stand-in, put in through the app's own seam, SprayGpsService.UseSourceAsync.
 /// </summary>
 [Collection("Host")]
 public class SprayTests : IAsyncLifetime
@@ -27,23 +27,13 @@ public class SprayTests : IAsyncLifetime
             Down ? throw new HttpRequestException("network down") : base.SendAsync(request, ct);
     }
 
-    sealed class FixFeed : IGpsSource
-    {
-        public event EventHandler<SprayGpsFix>? FixReceived;
-        public event EventHandler<string>? StatusChanged;
-        public Task<bool> StartAsync() { StatusChanged?.Invoke(this, "Test GPS"); return Task.FromResult(true); }
-        public void Stop() { }
-        public void Send(SprayGpsFix fix) => FixReceived?.Invoke(this, fix);
-    }
-
     FarmSyncServerHost _server = null!;
     readonly Network _network = new();
-    readonly FixFeed _feed = new();
+    readonly MauiHost.HostGpsSource _gpsDevice = new();
     FarmSyncSessionService _session = null!;
     LocalDataStore _store = null!;
     SprayAssistantViewModel _vm = null!;
     string _dataFolder = "";
-    DateTimeOffset _clock = DateTimeOffset.UtcNow;
     double _lat = -23.8314;
 
     public async Task InitializeAsync()
@@ -56,7 +46,7 @@ public class SprayTests : IAsyncLifetime
         _session = new FarmSyncSessionService(api);
         _store = new LocalDataStore();
         var gps = new SprayGpsService();
-        await gps.UseSourceAsync(_feed);
+        await gps.UseSourceAsync(_gpsDevice);
         _vm = new SprayAssistantViewModel(gps, _store, new FarmSyncSpraySyncService(api, _session, _store))
         {
             SprayWidthM = 12, LitersPerHa = 200, TankSizeL = 600, SelectedBlockBoundary = Block101,
@@ -78,20 +68,14 @@ public class SprayTests : IAsyncLifetime
         await Platform.Ui.SettleAsync(TimeSpan.FromSeconds(10));
     }
 
-    /// <summary>Drives north from the block's south edge, 2 m a second.</summary>
+    /// <summary>Drives north from the block's south edge in 0.6 m steps (fed at once, the fixes are
+    /// at least 0.1 s apart to GpsSmoother, which drops one over 60 km/h from its smoothed position).</summary>
     async Task DriveAsync(int fixes)
     {
         await Platform.Ui.InvokeAsync(() =>
         {
             for (int i = 0; i < fixes; i++)
-            {
-                _lat += 2 / 111_320.0;
-                _clock = _clock.AddSeconds(1);
-                _feed.Send(new SprayGpsFix
-                {
-                    Timestamp = _clock, Latitude = _lat, Longitude = 30.161, SpeedKmh = 7.2, HeadingDeg = 0, AccuracyMeters = 3,
-                });
-            }
+                _gpsDevice.Fix(_lat += 0.6 / 111_320, 30.161, 7.2, 0);
         });
         await Platform.Ui.SettleAsync(TimeSpan.FromSeconds(5));
     }
@@ -109,10 +93,10 @@ public class SprayTests : IAsyncLifetime
         await StartStopAsync();
         Assert.True(_vm.IsSpraying);
         Assert.False(_vm.HasValidationMessage);
-        await DriveAsync(50);
+        await DriveAsync(150);
 
         var meters = GeoPolygon.PolylineLength(_vm.CoveragePath);
-        Assert.InRange(meters, 80, 100);
+        Assert.InRange(meters, 80, 90);
         var ha = meters * 12 / 10000;
         Assert.Equal($"{ha:F2} ha", _vm.AreaLabel);
         Assert.Equal($"{600 - ha * 200:F0} L remaining", _vm.RemainingLabel);
@@ -123,7 +107,7 @@ public class SprayTests : IAsyncLifetime
 
         await Platform.Ui.InvokeAsync(() => _vm.PauseResumeCommand.Execute(null));
         Assert.Equal("PAUSED", _vm.StatusPillLabel);
-        await DriveAsync(10);
+        await DriveAsync(30);
         Assert.Equal(meters, GeoPolygon.PolylineLength(_vm.CoveragePath));
         Assert.Equal("600 L remaining", _vm.RemainingLabel);
     }
@@ -138,7 +122,7 @@ public class SprayTests : IAsyncLifetime
         Assert.False(_vm.CanFinishApplication);
 
         await StartStopAsync();
-        await DriveAsync(20);
+        await DriveAsync(60);
         Assert.False(_vm.CanFinishApplication);
         await OnUi(() => _vm.FinishFieldAsync(2, 1, 3));
         Assert.Empty(_server.State.ApplicationFinishes);
@@ -174,7 +158,7 @@ public class SprayTests : IAsyncLifetime
         _vm.SelectedEquipmentId = 2;
         await OnUi(_vm.InitializeAsync);
         await StartStopAsync();
-        await DriveAsync(20);
+        await DriveAsync(60);
         _network.Down = true;
         await StartStopAsync();
 
