@@ -215,11 +215,8 @@ public class FarmSyncApiClient
                $"api/irrigation/programs/{programId}/{command}", body)
            ?? new IrrigationCommandResult { Ok = false, Message = LastError ?? "No answer from FarmSync" };
 
-    private async Task<long?> SendIdAsync(string serverUrl, Guid token, string path, object body)
-    {
-        var id = await SendAsync<long>(HttpMethod.Post, serverUrl, token, path, body);
-        return LastError is null ? id : null;
-    }
+    private Task<long?> SendIdAsync(string serverUrl, Guid token, string path, object body)
+        => SendAsync<long?>(HttpMethod.Post, serverUrl, token, path, body);
 
     private async Task<bool> SendOkAsync(HttpMethod method, string serverUrl, Guid token, string path, object? body = null)
     {

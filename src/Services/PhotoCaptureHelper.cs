@@ -30,8 +30,8 @@ public static class PhotoCaptureHelper {
             string localPath = Path.Combine(dir, fileName);
 
             // Both streams are disposed before returning, so the file is fully written before its
-            // path is queued. The picked/captured photo is a file at FullPath, read directly.
-            await using Stream source = File.OpenRead(photo.FullPath);
+            // path is queued.
+            await using Stream source = await photo.OpenReadAsync();
             await using var dest = File.Create(localPath);
             await source.CopyToAsync(dest);
 
