@@ -32,7 +32,24 @@ public sealed class FarmSyncSignalRClient : IAsyncDisposable
 
     public bool IsConnected => _connection?.State == HubConnectionState.Connected;
 
+    // The alarm monitor (thread pool) and the pages (UI thread) call this at the same time; one at a
+    // time, so a second caller can't replace or restart the connection the first is starting.
+    readonly SemaphoreSlim _connectGate = new(1, 1);
+
     public async Task EnsureConnectedAsync(string hubUrl, Guid clientId)
+    {
+        await _connectGate.WaitAsync();
+        try
+        {
+            await ConnectAsync(hubUrl, clientId);
+        }
+        finally
+        {
+            _connectGate.Release();
+        }
+    }
+
+    async Task ConnectAsync(string hubUrl, Guid clientId)
     {
         // Without a URL or a real client id there is nothing to register, so no connection is
         // made.
