@@ -119,7 +119,7 @@ public sealed partial class FarmState
 
     private static bool FlowFault(ValveSeed v) => Math.Abs(v.FlowFactor - 1) > 0.25m;
 
-    /// <summary>Next scheduled start after <paramref name="afterUtc"/>, from the daily start times.</summary>
+    /// <summary>The daily start times that fall in [fromUtc, toUtc), as UTC.</summary>
     private static IEnumerable<DateTime> ScheduledStarts(ProgramSeed p, DateTime fromUtc, DateTime toUtc)
     {
         for (var day = fromUtc.ToLocalTime().Date.AddDays(-1); day <= toUtc.ToLocalTime().Date; day = day.AddDays(1))
