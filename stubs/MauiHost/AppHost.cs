@@ -51,6 +51,7 @@ public sealed partial class AppHost : IAsyncDisposable
         if (serverUrl == null) host._server = await FarmSyncServerHost.StartAsync();
         host.ServerUrl = serverUrl ?? host._server!.Url;
         Preferences.Set("FarmSync.ServerUrl", host.ServerUrl);
+        Preferences.Set(FarmSyncUdpListener.AddressKey, "127.0.0.1");
         await Platform.Ui.InvokeAsync(host.Build);
         Platform.Ui.Idle += host.Refresh;
         await Platform.Ui.InvokeAsync(host.Refresh);
@@ -160,6 +161,7 @@ public sealed partial class AppHost : IAsyncDisposable
             if (_shownPage != null) SendDisappearing.Invoke(_shownPage, null);
         });
         await ((IAsyncDisposable)Services).DisposeAsync();
+        _lan?.Dispose();
         if (_server != null) await _server.DisposeAsync();
         _server = null;
     }

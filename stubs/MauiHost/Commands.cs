@@ -19,6 +19,8 @@ public sealed partial class AppHost
         camera FOLDER | camera off  the camera: a folder of JPEG frames
         online | offline      Wi-Fi on/off
         server stop | server start  the in-process FarmSync stand-in (start: a fresh one on the same address)
+        lan on | lan off      the pump-house controller's LAN frames to the app's listener (stand-in's sender)
+        alarm STATION TEXT    the stand-in raises an alarm on that station number
         landscape | portrait  turn the phone
         wait [SECONDS] | wait until TEXT   let timers run / until TEXT is on the screen (at most 15 s)
         screen | help | quit
@@ -46,6 +48,7 @@ public sealed partial class AppHost
                 case "wait": await Task.Delay(TimeSpan.FromSeconds(arg == "" ? 1 : double.Parse(arg, CultureInfo.InvariantCulture))); break;
                 case "online" or "offline": Platform.Online = verb == "online"; break;
                 case "server": await ServerAsync(arg); break;
+                case "lan" or "alarm": Farm(verb, arg); break;
                 case "photo": Platform.NextPhoto = Path.GetFullPath(arg); break;
                 case "camera": Camera.MAUI.CameraView.FrameFolder = arg == "off" ? null : Path.GetFullPath(arg); break;
                 case "landscape" or "portrait":

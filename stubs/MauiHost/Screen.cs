@@ -43,7 +43,9 @@ public sealed partial class AppHost
             view.RemoveLogicalChild(cache[stale]);
             cache.Remove(stale);
         }
+        if (view is StructuredItemsView { Header: View header }) yield return header;
         if (items.Count == 0 && view.EmptyView is string empty) yield return new Label { Text = empty };
+        if (items.Count == 0 && view.EmptyView is View emptyView) yield return emptyView;
         foreach (var item in items)
         {
             if (!cache.TryGetValue(item, out var itemView))
@@ -57,6 +59,7 @@ public sealed partial class AppHost
             }
             yield return itemView;
         }
+        if (view is StructuredItemsView { Footer: View footer }) yield return footer;
     }
 
     /// <summary>The x:Name fields of the page and of the app's own controls on it.</summary>
