@@ -89,7 +89,7 @@ public class PumpHousePageTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Fertigation_ShowsTheChannels_FollowsLanFrames_AndFallsBackToTheLiveFeedOnceTheyAreStale()
+    public async Task Fertigation_FollowsLanFrames_FallsBackToTheLiveFeedOnceTheyAreStale_AndShowsTheChosenProgram()
     {
         int port;
         using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) port = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
@@ -109,6 +109,10 @@ public class PumpHousePageTests : IAsyncLifetime
 
         // A frame older than 10 s is not used: the live feed takes over.
         await UntilAsync("\n● LIVE\n", 25);
+
+        await _host.SendAsync("pick ValveProgramPicker = Block B micro");
+        screen = await UntilAsync("Injector 3 · Phosphoric acid");
+        Assert.DoesNotContain("Injector 1 · CAN 27", screen);
     }
 
     [Fact]
