@@ -105,7 +105,7 @@ public class PumpHousePageTests : IAsyncLifetime
         await Task.Delay(1500);
         // The dose shown is the last frame's raw value scaled (0..4000 → 0..5 L/m³).
         Assert.True(_host.Services.GetRequiredService<FarmSyncUdpListener>().TryGet(new(1, 5, 1), out var raw));
-        Assert.Contains($"Actual\n{raw.Raw * 5m / 4000:0.00} L/m³", await _host.ScreenAsync());
+        Assert.Contains($"Actual\n{(raw.Raw * 5m / 4000).ToString("0.00", CultureInfo.InvariantCulture)} L/m³", await _host.ScreenAsync());
 
         // A frame older than 10 s is not used: the live feed takes over.
         await UntilAsync("\n● LIVE\n", 25);
