@@ -3,13 +3,14 @@ using Platform = MauiHost.Platform;
 using ZENVIRIX.MAUIMobile.Models;
 using ZENVIRIX.MAUIMobile.Services;
 using ZENVIRIX.MAUIMobile.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace ZENVIRIX.MAUIMobile.Tests;
 
 /// <summary>
 /// The rules the spray job rests on: SprayAssistantViewModel with the services MauiProgram gives it,
-/// on the host's UI thread, against the FarmSync stand-in in-process. Fixes come from a GPS source
-/// put in through the app's own seam, SprayGpsService.UseSourceAsync.
+/// on the host's UI thread, against the FarmSync stand-in in-process. Fixes come from the host's GPS
+/// device stand-in, put in through the app's own seam, SprayGpsService.UseSourceAsync.
 /// </summary>
 [Collection("Host")]
 public class SprayTests : IAsyncLifetime
@@ -26,23 +27,13 @@ public class SprayTests : IAsyncLifetime
             Down ? throw new HttpRequestException("network down") : base.SendAsync(request, ct);
     }
 
-    sealed class FixFeed : IGpsSource
-    {
-        public event EventHandler<SprayGpsFix>? FixReceived;
-        public event EventHandler<string>? StatusChanged;
-        public Task<bool> StartAsync() { StatusChanged?.Invoke(this, "Test GPS"); return Task.FromResult(true); }
-        public void Stop() { }
-        public void Send(SprayGpsFix fix) => FixReceived?.Invoke(this, fix);
-    }
-
     FarmSyncServerHost _server = null!;
     readonly Network _network = new();
-    readonly FixFeed _feed = new();
+    readonly MauiHost.HostGpsSource _gpsDevice = new();
     FarmSyncSessionService _session = null!;
     LocalDataStore _store = null!;
     SprayAssistantViewModel _vm = null!;
     string _dataFolder = "";
-    DateTimeOffset _clock = DateTimeOffset.UtcNow;
     double _lat = -23.8314;
 
     public async Task InitializeAsync()
@@ -55,7 +46,7 @@ public class SprayTests : IAsyncLifetime
         _session = new FarmSyncSessionService(api);
         _store = new LocalDataStore();
         var gps = new SprayGpsService();
-        await gps.UseSourceAsync(_feed);
+        await gps.UseSourceAsync(_gpsDevice);
         _vm = new SprayAssistantViewModel(gps, _store, new FarmSyncSpraySyncService(api, _session, _store))
         {
             SprayWidthM = 12, LitersPerHa = 200, TankSizeL = 600, SelectedBlockBoundary = Block101,
@@ -77,20 +68,14 @@ public class SprayTests : IAsyncLifetime
         await Platform.Ui.SettleAsync(TimeSpan.FromSeconds(10));
     }
 
-    /// <summary>Drives north from the block's south edge, 2 m a second.</summary>
+    /// <summary>Drives north from the block's south edge in 0.6 m steps (fed at once, the fixes are
+    /// at least 0.1 s apart to GpsSmoother, which drops one over 60 km/h from its smoothed position).</summary>
     async Task DriveAsync(int fixes)
     {
         await Platform.Ui.InvokeAsync(() =>
         {
             for (int i = 0; i < fixes; i++)
-            {
-                _lat += 2 / 111_320.0;
-                _clock = _clock.AddSeconds(1);
-                _feed.Send(new SprayGpsFix
-                {
-                    Timestamp = _clock, Latitude = _lat, Longitude = 30.161, SpeedKmh = 7.2, HeadingDeg = 0, AccuracyMeters = 3,
-                });
-            }
+                _gpsDevice.Fix(_lat += 0.6 / 111_320, 30.161, 7.2, 0);
         });
         await Platform.Ui.SettleAsync(TimeSpan.FromSeconds(5));
     }
@@ -108,10 +93,10 @@ public class SprayTests : IAsyncLifetime
         await StartStopAsync();
         Assert.True(_vm.IsSpraying);
         Assert.False(_vm.HasValidationMessage);
-        await DriveAsync(50);
+        await DriveAsync(150);
 
         var meters = GeoPolygon.PolylineLength(_vm.CoveragePath);
-        Assert.InRange(meters, 80, 100);
+        Assert.InRange(meters, 80, 90);
         var ha = meters * 12 / 10000;
         Assert.Equal($"{ha:F2} ha", _vm.AreaLabel);
         Assert.Equal($"{600 - ha * 200:F0} L remaining", _vm.RemainingLabel);
@@ -122,7 +107,7 @@ public class SprayTests : IAsyncLifetime
 
         await Platform.Ui.InvokeAsync(() => _vm.PauseResumeCommand.Execute(null));
         Assert.Equal("PAUSED", _vm.StatusPillLabel);
-        await DriveAsync(10);
+        await DriveAsync(30);
         Assert.Equal(meters, GeoPolygon.PolylineLength(_vm.CoveragePath));
         Assert.Equal("600 L remaining", _vm.RemainingLabel);
     }
@@ -137,7 +122,7 @@ public class SprayTests : IAsyncLifetime
         Assert.False(_vm.CanFinishApplication);
 
         await StartStopAsync();
-        await DriveAsync(20);
+        await DriveAsync(60);
         Assert.False(_vm.CanFinishApplication);
         await OnUi(() => _vm.FinishFieldAsync(2, 1, 3));
         Assert.Empty(_server.State.ApplicationFinishes);
@@ -173,7 +158,7 @@ public class SprayTests : IAsyncLifetime
         _vm.SelectedEquipmentId = 2;
         await OnUi(_vm.InitializeAsync);
         await StartStopAsync();
-        await DriveAsync(20);
+        await DriveAsync(60);
         _network.Down = true;
         await StartStopAsync();
 
@@ -190,5 +175,76 @@ public class SprayTests : IAsyncLifetime
 
         Assert.Empty(await _store.GetUnsyncedSessionsAsync());
         Assert.Equal(logged, _server.State.LocationFixes.Count);
+    }
+}
+
+/// <summary>The spray job through the real pages, run by stubs/MauiHost against the FarmSync stand-in.</summary>
+[Collection("Host")]
+public class SprayJobTests
+{
+    [Fact]
+    public async Task SprayFromTheMenu_NeedsEquipment_RecordsADriveAcrossTheBlock_StopUploads_FinishReachesTheServer()
+    {
+        var data = Path.Combine(Path.GetTempPath(), "spray-job-" + Guid.NewGuid().ToString("N"));
+        await using var server = await FarmSyncServerHost.StartAsync();
+        var host = await MauiHost.AppHost.StartAsync(data, server.Url);
+        try
+        {
+            await host.SendAsync("type Username = admin");
+            await host.SendAsync("type Password = admin123");
+            await host.SendAsync("tap Sign In");
+            await host.SendAsync("menu");
+            await host.SendAsync("tap Assistants");
+            Assert.Contains("(SpraySetupPage)", await host.SendAsync("tap Spray"));
+            await host.SendAsync("pick InstructionPicker = Copper cover spray - anthracnose (Copper oxychloride 850 WP)");
+
+            // Block A2 has no equipment named on its application: Start is refused.
+            await host.SendAsync("pick BlockPicker = A2 Fuerte (3.6 ha)");
+            Assert.Contains("(SprayAssistantPage)", await host.SendAsync("tap Start Spraying Session →"));
+            var screen = await host.SendAsync("tap START SPRAYING");
+            Assert.Contains("Pick equipment before starting", screen);
+            Assert.Contains("STOPPED", screen);
+            var store = host.Services.GetRequiredService<LocalDataStore>();
+            Assert.Empty(await store.GetUnsyncedSessionsAsync());
+
+            // Block A1's application names the sprayer, which the setup page preselects.
+            await host.SendAsync("back");
+            await host.SendAsync("pick BlockPicker = A1 Hass (3.4 ha)");
+            await host.SendAsync("tap Start Spraying Session →");
+            screen = await host.SendAsync("tap START SPRAYING");
+            Assert.Contains("SPRAYING", screen);
+            Assert.Contains("600 L remaining", screen);
+            Assert.Contains("0.00 ha", screen);
+
+            // North into the block in 0.6 m steps: the fixes come quickly, and GpsSmoother drops one
+            // that lies over 60 km/h from its smoothed position (at least 0.1 s apart).
+            for (int i = 1; i <= 60; i++)
+                screen = await host.SendAsync($"gps {-23.8314 + i * 0.6 / 111_320:F7} 30.161 7.2 0");
+            Assert.Contains("% of pass 0", screen);
+            Assert.DoesNotContain("0.00 ha", screen);
+            Assert.DoesNotContain("600 L remaining", screen);
+            var vm = host.Services.GetRequiredService<SprayAssistantViewModel>();
+            Assert.Equal(4, vm.FieldBoundaryLocal.Count);
+            Assert.Equal(5, vm.GuideLines.Count);
+            Assert.True(vm.CoveragePath.Count > 10);
+
+            await host.SendAsync("tap STOP");
+            screen = await host.SendAsync("answer Stop");
+            Assert.Contains("Synced to FarmSync", screen);
+            Assert.NotEmpty(server.State.LocationFixes);
+            Assert.All(server.State.LocationFixes.Values, f => Assert.Equal(2, f.EquipmentId));
+
+            Assert.Contains("(FinishSprayFieldPage)", await host.SendAsync("tap Finish field"));
+            await host.SendAsync("pick OperatorPicker = Sipho Mokoena");
+            await host.SendAsync("pick WeatherPicker = Windy");
+            Assert.Contains("Edit finished field", await host.SendAsync("tap Confirm & Finish"));
+            var finish = Assert.Single(server.State.ApplicationFinishes.Values);
+            Assert.Equal((601L, 2L, 1L, 5), (finish.ApplicationId, finish.EquipmentId!.Value, finish.OperatorId!.Value, finish.WeatherConditions!.Value));
+        }
+        finally
+        {
+            await host.DisposeAsync();
+            Directory.Delete(data, recursive: true);
+        }
     }
 }
