@@ -149,7 +149,7 @@ public sealed partial class AppHost : IAsyncDisposable
             }
     }
 
-    Task SettleAsync() => Platform.Ui.SettleAsync(TimeSpan.FromSeconds(10));
+    Task SettleAsync() => Platform.Ui.SettleAsync(TimeSpan.FromSeconds(10), () => _dialog != null);
 
     public async ValueTask DisposeAsync()
     {

@@ -83,9 +83,10 @@ public sealed class UiThread : SynchronizationContext, IDispatcher, IDispatcherP
 
     /// <summary>
     /// Waits until the app is at rest: nothing queued and no handler still running, or, while some
-    /// handler still waits on something, no work for a quiet spell. Gives up after <paramref name="max"/>.
+    /// handler still waits on something, no work for a quiet spell, or the app waits on the user
+    /// (<paramref name="waitingOnUser"/>). Gives up after <paramref name="max"/>.
     /// </summary>
-    public async Task SettleAsync(TimeSpan max)
+    public async Task SettleAsync(TimeSpan max, Func<bool>? waitingOnUser = null)
     {
         var end = Environment.TickCount64 + (long)max.TotalMilliseconds;
         int calm = 0;
@@ -94,7 +95,7 @@ public sealed class UiThread : SynchronizationContext, IDispatcher, IDispatcherP
             await Task.Delay(20);
             bool idle = _queue.Count == 0 && _busy == 0;
             long quiet = Environment.TickCount64 - _lastWork;
-            calm = idle && (_operations <= 0 ? quiet >= 40 : quiet >= 1500) ? calm + 1 : 0;
+            calm = idle && (_operations <= 0 ? quiet >= 40 : quiet >= 1500 || waitingOnUser?.Invoke() == true) ? calm + 1 : 0;
             if (calm >= 2) return;
         }
     }
