@@ -34,30 +34,7 @@ public class FarmSyncSpraySyncService : ISpraySyncService
 
         // Fixes already marked synced are skipped, so a retry only resends the ones that failed.
         var unsynced = fixes.Where(f => !f.Synced).ToList();
-        var allSucceeded = true;
-
-        foreach (var fix in unsynced)
-        {
-            var ok = await _apiClient.AddLocationTrackingRecordAsync(
-                _session.ServerUrl,
-                _session.Token!.Value,
-                equipmentId,
-                fix.SpeedKmh,
-                fix.Latitude,
-                fix.Longitude,
-                fix.TimestampUtc);
-
-            if (ok)
-            {
-                // Each fix is marked as soon as it uploads, so a later failure does not cause
-                // duplicates.
-                await _store.MarkFixSyncedAsync(fix);
-            }
-            else
-            {
-                allSucceeded = false;
-            }
-        }
+        var allSucceeded = await UploadFixesAsync(equipmentId, unsynced);
 
         // Finish the chemical application record on the server (if start was called).
         if (session.ApplicationFinishRequested && !session.ApplicationFinishSynced)
@@ -119,5 +96,38 @@ public class FarmSyncSpraySyncService : ISpraySyncService
             // retried next time.
             await TryUploadAsync(session, fixes);
         }
+    }
+
+    /// <summary>
+    /// Uploads the fixes under the equipment id, marking each as it lands; true when all did. The
+    /// field-work sync uploads its fixes through this too.
+    /// </summary>
+    public async Task<bool> UploadFixesAsync(long equipmentId, IEnumerable<SprayFixRecord> unsynced)
+    {
+        var allSucceeded = true;
+
+        foreach (var fix in unsynced)
+        {
+            var ok = await _apiClient.AddLocationTrackingRecordAsync(
+                _session.ServerUrl,
+                _session.Token!.Value,
+                equipmentId,
+                fix.SpeedKmh,
+                fix.Latitude,
+                fix.Longitude,
+                fix.TimestampUtc);
+
+            if (ok)
+            {
+                // Each fix is marked as soon as it uploads, so a later failure does not cause
+                // duplicates.
+                await _store.MarkFixSyncedAsync(fix);
+            }
+            else
+            {
+                allSucceeded = false;
+            }
+        }
+        return allSucceeded;
     }
 }

@@ -7,12 +7,15 @@ public class FieldWorkSyncService
     readonly FarmSyncApiClient _apiClient;
     readonly FarmSyncSessionService _session;
     readonly LocalDataStore _store;
+    readonly FarmSyncSpraySyncService _spraySync;
 
-    public FieldWorkSyncService(FarmSyncApiClient apiClient, FarmSyncSessionService session, LocalDataStore store)
+    public FieldWorkSyncService(FarmSyncApiClient apiClient, FarmSyncSessionService session, LocalDataStore store,
+        FarmSyncSpraySyncService spraySync)
     {
         _apiClient = apiClient;
         _session = session;
         _store = store;
+        _spraySync = spraySync;
     }
 
     /// <summary>
@@ -44,28 +47,7 @@ public class FieldWorkSyncService
             await _store.UpdateFieldWorkSessionAsync(session);
         }
 
-        var allSucceeded = true;
-        foreach (var fix in await _store.GetUnsyncedFixesAsync(session.Id))
-        {
-            var ok = await _apiClient.AddLocationTrackingRecordAsync(
-                _session.ServerUrl,
-                _session.Token!.Value,
-                equipmentId,
-                fix.SpeedKmh,
-                fix.Latitude,
-                fix.Longitude,
-                fix.TimestampUtc);
-
-            // Each fix is marked as soon as it uploads, so a later failure does not cause duplicates.
-            if (ok)
-            {
-                await _store.MarkFixSyncedAsync(fix);
-            }
-            else
-            {
-                allSucceeded = false;
-            }
-        }
+        var allSucceeded = await _spraySync.UploadFixesAsync(equipmentId, await _store.GetUnsyncedFixesAsync(session.Id));
 
         // ActivityEnded records that the server has the end, so it is sent once.
         if (session.EndedAtUtc is { } endedAtUtc && !session.ActivityEnded)

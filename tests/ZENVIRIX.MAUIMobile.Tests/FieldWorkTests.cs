@@ -32,7 +32,7 @@ public class FieldWorkTests
         var session = new FarmSyncSessionService(api);
         Assert.True(await session.LoginAsync(server.Url, "admin", "admin123", rememberMe: false));
         var store = new LocalDataStore();
-        return (server, link, store, new FieldWorkSyncService(api, session, store));
+        return (server, link, store, new FieldWorkSyncService(api, session, store, new FarmSyncSpraySyncService(api, session, store)));
     }
 
     static async Task<FieldWorkSessionRecord> SessionAsync(LocalDataStore store, long? equipmentId, bool ended, int fixes)

@@ -56,7 +56,7 @@ public class HomeJobTests : HostJobTest
         {
             Assert.True(await session.LoginAsync(Server.Url, "admin", "admin123", rememberMe: false));
             var auto = new AutoSyncService(session, new FarmSyncSpraySyncService(api, session, store),
-                new ScoutingSyncService(api, session, store), new FieldWorkSyncService(api, session, store),
+                new ScoutingSyncService(api, session, store), new FieldWorkSyncService(api, session, store, new FarmSyncSpraySyncService(api, session, store)),
                 new PhotoSyncService(api, session, store));
             async Task<bool> Uploaded(ScoutingRecordEntity r)
             {
