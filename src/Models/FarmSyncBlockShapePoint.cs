@@ -3,7 +3,7 @@ namespace ZENVIRIX.MAUIMobile.Models
     public class FarmSyncBlockShapePoint
     {
         /// <summary>
-        /// Latitude first here, unlike GuideLine, which puts longitude first.
+        /// Latitude and longitude; GuideLine holds (X, Y) local metres instead.
         /// </summary>
         public double Lat { get; set; }
         public double Lon { get; set; }

@@ -83,13 +83,13 @@ public class AutoSyncService
             // Photos are told whether Wi-Fi is present, since the sync may also run over permitted
             // mobile data.
             var onWifi = Connectivity.Current.ConnectionProfiles.Contains(ConnectionProfile.WiFi);
-            // The syncs run in parallel, photos after the scouting records so a record's photo finds
-            // its server id; one failing does not cancel the others, but the exception ends this
-            // attempt until the next connectivity change.
+            // The four syncs run in parallel; one failing does not cancel the others, but the
+            // exception ends this attempt until the next connectivity change.
             await Task.WhenAll(
                 _spraySyncService.SyncAllPendingAsync(),
-                _scoutingSyncService.SyncAllPendingAsync().ContinueWith(_ => _photoSyncService.SyncAllPendingAsync(onWifi)).Unwrap(),
-                _fieldWorkSyncService.SyncAllPendingAsync());
+                _scoutingSyncService.SyncAllPendingAsync(),
+                _fieldWorkSyncService.SyncAllPendingAsync(),
+                _photoSyncService.SyncAllPendingAsync(onWifi));
         }
         catch
         {

@@ -143,8 +143,9 @@ public class ScoutingAssistantViewModel : INotifyPropertyChanged
         var pending = await _store.GetPendingPhotosAsync();
         PhotosQueuedCount = pending.Count;
         // These sync calls are not awaited, so they run in the background while initialisation
-        // returns; photos follow the records, so a record's photo finds its server id.
-        _syncService.SyncAllPendingAsync().ContinueWith(_ => _photoSyncService.SyncAllPendingAsync());
+        // returns.
+        _syncService.SyncAllPendingAsync();
+        _photoSyncService.SyncAllPendingAsync();
     }
 
     public void Teardown()

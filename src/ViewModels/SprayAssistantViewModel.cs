@@ -589,7 +589,7 @@ public class SprayAssistantViewModel : INotifyPropertyChanged
             return;
         }
         var elapsed = DateTime.UtcNow - _startedAtUtc;
-        ElapsedLabel = elapsed.Hours > 0
+        ElapsedLabel = elapsed.TotalHours >= 1
             ? $"{(int)elapsed.TotalHours:D2}:{elapsed.Minutes:D2}:{elapsed.Seconds:D2}"
             : $"{elapsed.Minutes:D2}:{elapsed.Seconds:D2}";
     }

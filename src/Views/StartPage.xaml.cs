@@ -224,8 +224,7 @@ public partial class StartPage : BaseContentPage
                 if (!onWifi & promptForMeteredPhotos && await this._photoSyncService.HasPendingPhotosAsync())
                     allowMeteredPhotos = await this.DisplayAlert("Sync photos?", "You're not on Wi-Fi. Scouting photos can be large - sync them now using mobile data, or wait until you're back on Wi-Fi?", "Sync now", "Wait for Wi-Fi");
                 
-                // All downloads and uploads start together (photos once the scouting records are
-                // up, so a record's photo finds its server id) and are awaited as one; a failure in
+                // All downloads and uploads start together and are awaited as one; a failure in
                 // any of them lands in the catch and the whole status reports failure.
                 Task<List<OpenSprayInstruction>> instructionsTask = this._dataService.GetOpenInstructionsAsync();
                 Task<List<FarmSyncBlockShape>> blocksTask = this._dataService.GetBlockShapesAsync();
@@ -233,7 +232,7 @@ public partial class StartPage : BaseContentPage
                 Task<ScoutingMetaData> scoutingMetaTask = this._scoutingDataService.GetMetaDataAsync();
                 Task spraySyncTask = this._spraySyncService.SyncAllPendingAsync();
                 Task scoutingSyncTask = this._scoutingSyncService.SyncAllPendingAsync();
-                Task photoSyncTask = scoutingSyncTask.ContinueWith(_ => this._photoSyncService.SyncAllPendingAsync(allowMeteredPhotos)).Unwrap();
+                Task photoSyncTask = this._photoSyncService.SyncAllPendingAsync(allowMeteredPhotos);
                 Task fieldWorkSyncTask = this._fieldWorkSyncService.SyncAllPendingAsync();
 
                 Task[] tasks = [instructionsTask, blocksTask, equipmentTask, scoutingMetaTask, spraySyncTask, scoutingSyncTask, photoSyncTask, fieldWorkSyncTask];

@@ -46,6 +46,10 @@ public sealed partial class FarmState
         lock (_alarmGate) return Alarms().Count(a => a.StationNumber == stationNo);
     }
 
+    /// <summary>A station's pumps, channels and sensors are in fault while it has an active alarm.</summary>
+    public bool HasFault(string stationName)
+        => Seed.Stations.FirstOrDefault(s => s.Name == stationName) is { } s && ActiveAlarmCount(s.StationNo) > 0;
+
     /// <summary>Removes one alarm; false when it isn't active.</summary>
     public bool DismissAlarm(long id)
     {

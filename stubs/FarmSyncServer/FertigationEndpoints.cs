@@ -128,7 +128,7 @@ public sealed partial class FarmState
                 program.StationName,
                 Status = state switch { "Running" => "Injecting", "Paused" => "Paused", _ => "Stopped" },
                 IsInjecting = state == "Running",
-                HasFault = false,
+                HasFault = HasFault(program.StationName),
                 c.Product,
                 c.Requested,
                 c.RequestedUnit,
@@ -166,13 +166,14 @@ public sealed partial class FarmState
     private List<object> FertilizersOf(long programId, DateTime now)
     {
         var injecting = ProgramStateOf(programId, now) == "Running";
+        var fault = HasFault(Seed.Irrigation.Programs.First(p => p.Id == programId).StationName);
         return Seed.Fertigation.Channels.Where(c => c.ValveProgramId == programId).Select(c => (object)new
         {
             c.Name,
             Product = c.Product ?? "",
             Status = injecting ? "Injecting" : "Idle",
             IsInjecting = injecting,
-            HasFault = false,
+            HasFault = fault,
             Flow = c.Flow is { } f ? $"{FertSensorValue(c, f, now):0.0} L/h" : null,
             Dose = c.DosingRate is { } d ? $"{FertSensorValue(c, d, now):0.00} {c.RequestedUnit}" : null,
             Requested = c.Requested is { } r ? $"{r:0.00} {c.RequestedUnit}" : null,

@@ -185,7 +185,7 @@ public sealed partial class FarmState
                 x.Name,
                 Status = run.State == "Running" ? "Running" : "Off",
                 IsRunning = run.State == "Running",
-                HasFault = false,
+                HasFault = HasFault(p.StationName),
                 Readings = run.State == "Running" ? x.Readings : [],
             }).ToList(),
             Fertilizers = FertilizersOf(p.Id, now),

@@ -18,9 +18,12 @@ public sealed class LiveHub(FarmState state) : Hub
 
 public sealed partial class FarmState
 {
-    /// <summary>Every live sensor of the farm with its value now: fertigation and weather sensors.</summary>
-    public List<(long Id, decimal Value, string? Unit)> LiveSensorValues(DateTime now)
-        => Seed.Fertigation.Channels.SelectMany(c => c.Sensors.Select(s => (s.SensorId, FertSensorValue(c, s, now), s.Unit)))
+    /// <summary>
+    /// Every live sensor of the farm with its value now (fertigation and weather sensors), in fault
+    /// while its station has an active alarm.
+    /// </summary>
+    public List<(long Id, decimal Value, string? Unit, bool Fault)> LiveSensorValues(DateTime now)
+        => Seed.Fertigation.Channels.SelectMany(c => c.Sensors.Select(s => (s.SensorId, FertSensorValue(c, s, now), s.Unit, ActiveAlarmCount(s.StationNo) > 0)))
             .Concat(WeatherSensorValues(now)).ToList();
 }
 
@@ -48,7 +51,7 @@ public static partial class Endpoints
                 await hub.Clients.Groups(clients).SendAsync("OnNotifySensorIDSChanged",
                     values.Select(v => v.Id).ToArray(), values.Count,
                     values.Select(v => (v.Value.ToString(CultureInfo.InvariantCulture) + " " + v.Unit).Trim()).ToArray(),
-                    values.Select(v => v.Unit ?? "").ToArray(), new bool[values.Count]);
+                    values.Select(v => v.Unit ?? "").ToArray(), values.Select(v => v.Fault).ToArray());
             }
             catch (Exception) { /* a failed push is retried with the next values */ }
         }

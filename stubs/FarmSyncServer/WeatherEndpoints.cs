@@ -184,9 +184,10 @@ public sealed partial class FarmState
         => JsonSerializer.Serialize(new { ServerTimeUtc = DateTime.UtcNow, Live = LiveStations(Seed.Weather, DateTime.UtcNow), Forecast = Forecast(2) }, Json);
 
     /// <summary>The weather sensors' live values now: the latest observation, swinging by ± Swing.</summary>
-    private IEnumerable<(long Id, decimal Value, string? Unit)> WeatherSensorValues(DateTime now)
-        => Seed.Weather.Stations.SelectMany(st => st.Sensors).Where(s => Latest(s) is not null).Select(s =>
-            (s.SensorId, Math.Round((decimal)Latest(s)![1] + s.Swing * (decimal)Math.Sin((now - DateTime.UnixEpoch).TotalSeconds / 30 + s.SensorId), 1), s.Unit));
+    private IEnumerable<(long Id, decimal Value, string? Unit, bool Fault)> WeatherSensorValues(DateTime now)
+        => Seed.Weather.Stations.SelectMany(st => st.Sensors.Where(s => Latest(s) is not null).Select(s =>
+            (s.SensorId, Math.Round((decimal)Latest(s)![1] + s.Swing * (decimal)Math.Sin((now - DateTime.UnixEpoch).TotalSeconds / 30 + s.SensorId), 1), s.Unit,
+             HasFault(st.Name))));
 }
 
 public static partial class Endpoints

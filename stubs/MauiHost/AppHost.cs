@@ -20,8 +20,11 @@ public sealed partial class AppHost : IAsyncDisposable
     static readonly MethodInfo SendAppearing = typeof(Page).GetMethod("SendAppearing", Internal, Type.EmptyTypes)!;
     static readonly MethodInfo SendDisappearing = typeof(Page).GetMethod("SendDisappearing", Internal, Type.EmptyTypes)!;
     static readonly MethodInfo FlushPendingActions = typeof(Page).GetMethod("FlushPendingActions", Internal)!;
+    static readonly FieldInfo GpsSource = typeof(SprayGpsService).GetField("_source", Internal)!;
 
     FarmSyncServerHost? _server;
+    FarmState? _farm;   // the farm of the stopped in-process stand-in
+    bool _stoppedOffline;
     readonly List<string> _said = new();
     readonly HashSet<VisualElement> _loaded = new();
     Window _window = null!;
@@ -74,7 +77,19 @@ public sealed partial class AppHost : IAsyncDisposable
         _window.Handler = handler;
         ((IWindow)_window).Created();
         ((IWindow)_window).Activated();
-        _ = Services.GetRequiredService<SprayGpsService>().UseSourceAsync(Gps);
+        var gps = Services.GetRequiredService<SprayGpsService>();
+        _ = gps.UseSourceAsync(Gps);
+        // The phone's GPS is the host's device: a PhoneGpsSource the app hands in (after a
+        // simulation) reports its failed start, and the device takes its place, started.
+        gps.StatusChanged += (_, _) =>
+        {
+            if (GpsSource.GetValue(gps) is PhoneGpsSource) Platform.Ui.Dispatch(async () =>
+            {
+                if (GpsSource.GetValue(gps) is not PhoneGpsSource) return;
+                await gps.UseSourceAsync(Gps);
+                await gps.StartAsync();
+            });
+        };
     }
 
     /// <summary>The page the user sees: the top modal page, else the deepest current page of the root.</summary>

@@ -17,8 +17,8 @@ public sealed partial class AppHost
         gps LAT LON [KMH [HEADING]] | gps track FILE [SECONDS]   GPS fixes (track lines: lat,lon[,kmh[,heading]])
         photo FILE            the JPEG the next photo pick/capture returns
         camera FOLDER | camera off  the camera: a folder of JPEG frames
-        online | offline      Wi-Fi on/off
-        server stop | server start  the in-process FarmSync stand-in (start: a fresh one on the same address)
+        online [wifi|cellular] | offline   connection on (Wi-Fi or mobile data) / none (offline also stops the in-process stand-in)
+        server stop | server start  the in-process FarmSync stand-in (start: on the same address, with the same farm)
         lan on | lan off      the pump-house controller's LAN frames to the app's listener (stand-in's sender)
         alarm STATION TEXT    the stand-in raises an alarm on that station number
         landscape | portrait  turn the phone
@@ -46,7 +46,14 @@ public sealed partial class AppHost
                         await Task.Delay(100);
                     break;
                 case "wait": await Task.Delay(TimeSpan.FromSeconds(arg == "" ? 1 : double.Parse(arg, CultureInfo.InvariantCulture))); break;
-                case "online" or "offline": Platform.Online = verb == "online"; break;
+                case "online" or "offline":
+                    await NetworkAsync(verb == "offline" ? null : arg switch
+                    {
+                        "" or "wifi" => ConnectionProfile.WiFi,
+                        "cellular" => ConnectionProfile.Cellular,
+                        _ => throw new InvalidOperationException("online takes wifi or cellular"),
+                    });
+                    break;
                 case "server": await ServerAsync(arg); break;
                 case "lan" or "alarm": Farm(verb, arg); break;
                 case "photo": Platform.NextPhoto = Path.GetFullPath(arg); break;
@@ -68,9 +75,33 @@ public sealed partial class AppHost
 
     async Task ServerAsync(string arg)
     {
-        if (arg == "stop" && _server != null) { await _server.DisposeAsync(); _server = null; }
-        else if (arg == "start" && _server == null) _server = await FarmSyncServerHost.StartAsync(["--urls", ServerUrl]);
+        if (arg == "stop" && _server != null)
+        {
+            _farm = _server.State;
+            await _server.DisposeAsync();
+            _server = null;
+        }
+        else if (arg == "start" && _server == null) _server = await FarmSyncServerHost.StartAsync(["--urls", ServerUrl], state: _farm);
         else Note(_server == null ? "the stand-in is stopped (or runs elsewhere)" : "the stand-in is running");
+    }
+
+    /// <summary>
+    /// The phone's connection (null: none). Going offline also stops the in-process stand-in (its farm
+    /// kept) and coming back online starts it again first, so nothing reaches it meanwhile.
+    /// </summary>
+    async Task NetworkAsync(ConnectionProfile? profile)
+    {
+        if (profile == null && _server != null)
+        {
+            await ServerAsync("stop");
+            _stoppedOffline = true;
+        }
+        else if (profile != null && _stoppedOffline)
+        {
+            _stoppedOffline = false;
+            if (_server == null) await ServerAsync("start");
+        }
+        Platform.Connection = profile;
     }
 
     void Do(string verb, string arg)
@@ -127,7 +158,7 @@ public sealed partial class AppHost
             ((IMenuItemController)item).Activate();
             return;
         }
-        var element = Find<View>(target, e => e is Button or ImageButton or RefreshView || Taps(e).Any(), nth);
+        var element = Find<View>(target, e => e is Button or ImageButton or RefreshView || Taps(e).Any(), nth, wholeLabel: true);
         if (!element.IsEnabled) throw new InvalidOperationException($"\"{target}\" is disabled");
         if (element is IButtonController button) button.SendClicked();
         else if (element is RefreshView refresh) refresh.IsRefreshing = true;
@@ -153,9 +184,10 @@ public sealed partial class AppHost
 
     /// <summary>
     /// The Nth element of the kind on the screen named TARGET: by x:Name, by its own text, or by a
-    /// label with that text (the element beside it, else the next one after it).
+    /// label with that text (the element beside it, else the next one after it; with
+    /// <paramref name="wholeLabel"/> only a label whose whole text is TARGET).
     /// </summary>
-    T Find<T>(string target, Func<Element, bool>? kind = null, int nth = 1) where T : Element
+    T Find<T>(string target, Func<Element, bool>? kind = null, int nth = 1, bool wholeLabel = false) where T : Element
     {
         bool Fits(Element e) => e is T && (kind == null || kind(e));
         var screen = Screen().ToList();
@@ -167,7 +199,7 @@ public sealed partial class AppHost
             {
                 found = screen.Where(e => Fits(e) && matches(OwnText(e))).ToList();
                 if (found.Count > 0) break;
-                foreach (var label in screen.OfType<Label>().Where(l => matches(LabelText(l))))
+                foreach (var label in screen.OfType<Label>().Where(l => matches(LabelText(l)) && (!wholeLabel || Same(LabelText(l), target))))
                 {
                     var beside = label.Parent is Element p ? Visible(p).FirstOrDefault(Fits) : null;
                     if ((beside ?? screen.Skip(screen.IndexOf(label) + 1).FirstOrDefault(Fits)) is { } e && !found.Contains(e)) found.Add(e);

@@ -59,11 +59,11 @@ public static class Platform
         }
     }
 
-    /// <summary>Wi-Fi on (true) or no connection (false); a change raises ConnectivityChanged on the UI thread.</summary>
-    public static bool Online
+    /// <summary>The phone's connection: Wi-Fi, mobile data or none (null); a change raises ConnectivityChanged on the UI thread.</summary>
+    public static ConnectionProfile? Connection
     {
-        get => Network.Online;
-        set => Network.Online = value;
+        get => Network.Profile;
+        set => Network.Profile = value;
     }
 
     internal static void Say(string text) => Said?.Invoke(text);
@@ -170,16 +170,16 @@ sealed class HostFileSystem : IFileSystem
 
 sealed class HostConnectivity : IConnectivity
 {
-    bool _online = true;
+    ConnectionProfile? _profile = ConnectionProfile.WiFi;
     public event EventHandler<ConnectivityChangedEventArgs>? ConnectivityChanged;
 
-    public bool Online
+    public ConnectionProfile? Profile
     {
-        get => _online;
+        get => _profile;
         set
         {
-            if (_online == value) return;
-            _online = value;
+            if (_profile == value) return;
+            _profile = value;
             var args = new ConnectivityChangedEventArgs(NetworkAccess, ConnectionProfiles);
             Platform.Ui.Dispatch(() => ConnectivityChanged?.Invoke(this, args));
         }
@@ -188,12 +188,12 @@ sealed class HostConnectivity : IConnectivity
     /// <summary>Wi-Fi on, and no listeners left from an app run before.</summary>
     public void Reset()
     {
-        _online = true;
+        _profile = ConnectionProfile.WiFi;
         ConnectivityChanged = null;
     }
 
-    public NetworkAccess NetworkAccess => _online ? NetworkAccess.Internet : NetworkAccess.None;
-    public IEnumerable<ConnectionProfile> ConnectionProfiles => _online ? [ConnectionProfile.WiFi] : [];
+    public NetworkAccess NetworkAccess => _profile == null ? NetworkAccess.None : NetworkAccess.Internet;
+    public IEnumerable<ConnectionProfile> ConnectionProfiles => _profile is { } profile ? [profile] : [];
 }
 
 /// <summary>The app's name and version, read from the app assembly.</summary>

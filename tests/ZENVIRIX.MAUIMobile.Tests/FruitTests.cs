@@ -69,6 +69,8 @@ public class FruitTests : IAsyncLifetime
         await _host.SendAsync("pick FieldPicker = A1 Hass");
         await _host.SendAsync("tap Log Scouting Record");
         await _host.SendAsync($"photo {photo}");
-        Assert.Contains("AI suggestion: Sunburn (100", await _host.SendAsync("tap Add Photo"));
+        var screen = await _host.SendAsync("tap Add Photo");
+        Assert.Contains("AI suggestion: Sunburn (100", screen);
+        Assert.Contains("| *Sunburn* |", screen);
     }
 }

@@ -1,13 +1,9 @@
-using System.Reflection;
 using ZENVIRIX.MAUIMobile.Models;
 using ZENVIRIX.MAUIMobile.Services;
 
 namespace ZENVIRIX.MAUIMobile.Tests;
 
-/// <summary>
-/// The home page's other jobs, through the pages, and the auto-sync's rule on connection changes
-/// (its upload when Wi-Fi returns runs in ScoutingJobTests).
-/// </summary>
+/// <summary>The home page's other jobs and the auto-sync on connection changes, through the pages.</summary>
 [Collection("Host")]
 public class HomeJobTests : HostJobTest
 {
@@ -44,65 +40,20 @@ public class HomeJobTests : HostJobTest
     }
 
     [Fact]
-    public async Task AutoSync_RunsOnlyWhenTheConnectionBecomesUsable_CellularOnlyWithMobileDataAllowed()
+    public async Task AutoSync_RunsWhenTheConnectionBecomesUsable_MobileDataOnlyWhenAllowedAndWithoutPhotos()
     {
-        var api = new FarmSyncApiClient(new HttpClient());
-        var session = new FarmSyncSessionService(api);
-        var store = new LocalDataStore();
-        var net = new TestConnectivity();
-        var previous = Connectivity.Current;
-        SetConnectivity(net);
-        try
-        {
-            Assert.True(await session.LoginAsync(Server.Url, "admin", "admin123", rememberMe: false));
-            var auto = new AutoSyncService(session, new FarmSyncSpraySyncService(api, session, store),
-                new ScoutingSyncService(api, session, store), new FieldWorkSyncService(api, session, store, new FarmSyncSpraySyncService(api, session, store)),
-                new PhotoSyncService(api, session, store));
-            async Task<bool> Uploaded(ScoutingRecordEntity r)
-            {
-                for (int i = 0; i < 50 && !Server.State.ScoutingRecords.Values.Any(s => s.FruitCount == r.FruitCount); i++)
-                    await Task.Delay(100);
-                return (await store.GetScoutingRecordAsync(r.Id))!.Synced;
-            }
-            var first = new ScoutingRecordEntity { FieldId = 101, FruitCount = 1, CreatedAtUtc = DateTime.UtcNow };
-            await store.SaveScoutingRecordAsync(first);
+        await SignInAsync();
+        await ServerDownAsync();
+        await Do("go //StartPage/ScoutingAssistantPage", "pick FieldPicker = A1 Hass", "offline", "tap Log Scouting Record",
+            "type FruitCountEntry = 7", "photo " + Jpeg(), "tap AddPhotoButton", "tap Save Record", "back");
+        await ServerUpAsync();
 
-            auto.Start();                                  // no connection
-            net.Change(ConnectionProfile.Cellular);        // mobile data not allowed
-            Assert.False((await store.GetScoutingRecordAsync(first.Id))!.Synced);
-            session.SyncOnMobileData = true;
-            net.Change(ConnectionProfile.Cellular);        // now usable
-            Assert.True(await Uploaded(first));
-
-            var second = new ScoutingRecordEntity { FieldId = 101, FruitCount = 2, CreatedAtUtc = DateTime.UtcNow };
-            await store.SaveScoutingRecordAsync(second);
-            net.Change(ConnectionProfile.WiFi);            // usable before and after
-            Assert.False((await store.GetScoutingRecordAsync(second.Id))!.Synced);
-            net.Change();
-            net.Change(ConnectionProfile.WiFi);
-            Assert.True(await Uploaded(second));
-        }
-        finally
-        {
-            SetConnectivity(previous);
-        }
-    }
-
-    static void SetConnectivity(IConnectivity connectivity) =>
-        typeof(Connectivity).GetMethod("SetCurrent", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)!
-            .Invoke(null, [connectivity]);
-
-    sealed class TestConnectivity : IConnectivity
-    {
-        ConnectionProfile[] _profiles = [];
-        public event EventHandler<ConnectivityChangedEventArgs>? ConnectivityChanged;
-        public IEnumerable<ConnectionProfile> ConnectionProfiles => _profiles;
-        public NetworkAccess NetworkAccess => _profiles.Length > 0 ? NetworkAccess.Internet : NetworkAccess.None;
-
-        public void Change(params ConnectionProfile[] profiles)
-        {
-            _profiles = profiles;
-            ConnectivityChanged?.Invoke(this, new ConnectivityChangedEventArgs(NetworkAccess, profiles));
-        }
+        await Do("online cellular", "wait 1");           // mobile data not allowed
+        Assert.Empty(Server.State.ScoutingRecords);
+        await Do("offline", "check SyncOnMobileDataSwitch on", "online cellular");
+        Assert.Equal(7, Assert.Single(Server.State.ScoutingRecords.Values).FruitCount);
+        Assert.Empty(Server.State.Photos);
+        await Do("offline", "online");
+        Assert.Single(Server.State.Photos.Values);
     }
 }

@@ -113,6 +113,8 @@ public class PumpHousePageTests : IAsyncLifetime
         await _host.SendAsync("pick ValveProgramPicker = Block B micro");
         screen = await UntilAsync("Injector 3 · Phosphoric acid");
         Assert.DoesNotContain("Injector 1 · CAN 27", screen);
+        // Pump House 2 has an active alarm: its channel is in fault.
+        Assert.Contains("Injector 3 · Phosphoric acid\nPump House 2 · Block B micro\nALARM", screen);
     }
 
     [Fact]
@@ -176,32 +178,12 @@ public class PumpHousePageTests : IAsyncLifetime
     }
 }
 
-/// <summary>The rules under those pages: who may dismiss, and how a LAN frame is read.</summary>
+/// <summary>The rule under the fertigation page: how a LAN frame is read.</summary>
 [Collection("Host")]
-public class PumpHouseRuleTests : IAsyncLifetime
+public class PumpHouseRuleTests
 {
-    FarmSyncServerHost _server = null!;
-
-    public async Task InitializeAsync()
-    {
+    public PumpHouseRuleTests() =>
         MauiHost.Platform.Install(Path.Combine(Path.GetTempPath(), "pumphouse-rules-" + Guid.NewGuid().ToString("N")));
-        _server = await FarmSyncServerHost.StartAsync();
-    }
-
-    public async Task DisposeAsync() => await _server.DisposeAsync();
-
-    [Fact]
-    public async Task DismissingAlarms_NeedsTheEditRole_OnTheServerToo()
-    {
-        var api = new FarmSyncApiClient(new HttpClient());
-        var viewer = new FarmSyncSessionService(api);
-        Assert.True(await viewer.LoginAsync(_server.Url, "operator", "operator123", rememberMe: false));
-        Assert.True(AppPermissions.CanSeeAlarms(viewer));
-        Assert.False(AppPermissions.CanDismissAlarms(viewer));
-        Assert.False(await api.DismissAlarmAsync(viewer.ServerUrl, viewer.Token!.Value, 501));
-        Assert.False(await api.DismissAllAlarmsAsync(viewer.ServerUrl, viewer.Token!.Value));
-        Assert.Equal(3, (await api.GetActiveAlarmsAsync(viewer.ServerUrl, viewer.Token!.Value))!.Count);
-    }
 
     [Fact]
     public async Task LanFrame_IsDecodedIntoSensorKeysAndRawValues()

@@ -22,12 +22,13 @@ public class ScoutingJobTests : HostJobTest
         Assert.Contains("*A1 Hass*", screen);
         Assert.Equal(2, App.Services.GetRequiredService<ScoutingAssistantViewModel>().TrackPoints.Count);
 
+        // The photo's damage suggestion preselects its type; the user's pick after it stands.
         screen = await Do("tap Log Scouting Record", "pick InsectTypePicker = Thrips", "type InsectCountEntry = 4",
-            "pick DamageTypePicker = Sunburn", "type DamageCountEntry = 2", "photo " + Jpeg(), "tap AddPhotoButton",
+            "photo " + Jpeg(), "tap AddPhotoButton", "pick DamageTypePicker = Sunburn", "type DamageCountEntry = 2",
             "tap Save Record");
         Assert.Contains("RECORDS\n1\nRECORDS QUEUED\n0\nPHOTOS QUEUED\n0", screen);
         var record = Assert.Single(Server.State.ScoutingRecords.Values);
-        Assert.Equal((101L, 1, 4, 1, 2, "-23.8308"),
+        Assert.Equal((101L, 1, 4, 2, 2, "-23.8308"),
             (record.FieldId, record.InsectType!.Value, record.InsectCount!.Value, record.DamageType!.Value, record.DamageCount!.Value, record.Lat));
         Assert.Equal(record.Id, Assert.Single(Server.State.Photos.Values).ScoutingActivityId);
 
@@ -48,11 +49,13 @@ public class ScoutingJobTests : HostJobTest
             "tap AddPhotoButton", "tap Save Record");
         Assert.Contains("RECORDS QUEUED\n1\nPHOTOS QUEUED\n1", screen);
 
-        // Back on Wi-Fi the auto-sync sends the record, then its photo, in one pass.
+        // Back on Wi-Fi the auto-sync sends the record; its photo, which waits for the record's
+        // server id, goes with the following sync.
         await ServerUpAsync();
         await Do("online");
         var record = Assert.Single(Server.State.ScoutingRecords.Values);
         Assert.Equal((103L, 12), (record.FieldId, record.FruitCount!.Value));
+        await Do("go //StartPage");
         Assert.Equal(record.Id, Assert.Single(Server.State.Photos.Values).ScoutingActivityId);
     }
 }

@@ -1,5 +1,4 @@
 using MauiHost;
-using Microsoft.Extensions.DependencyInjection;
 using ZENVIRIX.MAUIMobile.Services;
 
 namespace ZENVIRIX.MAUIMobile.Tests;
@@ -53,7 +52,7 @@ public class ShellJobTests : IAsyncLifetime
     [Fact]
     public async Task Menu_ShowsOnlyWhatTheRolesAllow()
     {
-        await SignInAsync("scout", "scout123");
+        await SignInAsync("scout", "scout123", remember: true);
         var menu = (await MenuAsync()).Split("-- menu --")[1];
         Assert.Contains("Scouting", menu);
         Assert.Contains("Moisture Capture", menu);
@@ -61,7 +60,8 @@ public class ShellJobTests : IAsyncLifetime
             Assert.DoesNotContain(hidden, menu);
 
         await _host.SendAsync("tap Account");
-        await _host.SendAsync("answer Log Out");
+        // Log out forgets the remembered user.
+        Assert.Contains("[entry UsernameEntry: ]", await _host.SendAsync("answer Log Out"));
         await SignInAsync("admin", "admin123");
         menu = (await MenuAsync()).Split("-- menu --")[1];
         foreach (var entry in new[] { "User Enrollment", "Clock In / Out", "Spray", "Scouting", "Fuel", "Pump House Overview",
@@ -70,17 +70,6 @@ public class ShellJobTests : IAsyncLifetime
             Assert.Contains(entry, menu);
 
         Assert.Contains("(ScoutingAssistantPage)", await _host.SendAsync("tap Scouting"));
-    }
-
-    [Fact]
-    public async Task LogOut_ReturnsToSignIn_AndForgetsTheUser()
-    {
-        await SignInAsync("admin", "admin123", remember: true);
-        Assert.Contains("Log Out", await _host.SendAsync("tap Account"));
-
-        var screen = await _host.SendAsync("answer Log Out");
-        Assert.Contains("(LoginPage)", screen);
-        Assert.Contains("[entry UsernameEntry: ]", screen);
     }
 
     [Fact]
@@ -107,11 +96,10 @@ public class ShellJobTests : IAsyncLifetime
     [Fact]
     public async Task PhoneGps_WhereThePermissionRequestThrows_IsReportedNotACrash()
     {
-        await SignInAsync("scout", "scout123");
-        await MauiHost.Platform.Ui.InvokeAsync(() => _host.Services.GetRequiredService<SprayGpsService>().UseSourceAsync(new PhoneGpsSource()));
-
-        var screen = await _host.SendAsync("go //StartPage/ScoutingAssistantPage");
-        Assert.Contains("GPS unavailable", screen);
-        Assert.DoesNotContain("UNHANDLED", screen);
+        var phone = new PhoneGpsSource();
+        string? status = null;
+        phone.StatusChanged += (_, s) => status = s;
+        Assert.False(await phone.StartAsync());
+        Assert.Equal("GPS error", status);
     }
 }

@@ -247,4 +247,32 @@ public class SprayJobTests
             Directory.Delete(data, recursive: true);
         }
     }
+
+    [Fact]
+    public async Task Simulate_DrivesASessionThatUploads_ThenThePhoneGpsMovesTheAppAgain()
+    {
+        var data = Path.Combine(Path.GetTempPath(), "spray-sim-" + Guid.NewGuid().ToString("N"));
+        await using var server = await FarmSyncServerHost.StartAsync();
+        var host = await MauiHost.AppHost.StartAsync(data, server.Url);
+        try
+        {
+            foreach (var command in new[] { "type Username = admin", "type Password = admin123", "tap Sign In", "go //StartPage/SpraySetupPage",
+                         "pick InstructionPicker = Copper cover spray - anthracnose (Copper oxychloride 850 WP)",
+                         "pick BlockPicker = A1 Hass (3.4 ha)", "tap Start Spraying Session →" })
+                await host.SendAsync(command);
+            Assert.Contains("SIMULATION\nSPRAYING", await host.SendAsync("tap Simulate"));
+            await host.SendAsync("wait 2");
+            await host.SendAsync("tap STOP");
+            Assert.Contains("Synced to FarmSync", await host.SendAsync("answer Stop"));
+            Assert.NotEmpty(server.State.LocationFixes);
+
+            // Back on the phone's GPS, which the host's device stands in for.
+            Assert.Contains("GPS ±3 m", await host.SendAsync("gps -23.8314 30.161 7 0"));
+        }
+        finally
+        {
+            await host.DisposeAsync();
+            Directory.Delete(data, recursive: true);
+        }
+    }
 }
