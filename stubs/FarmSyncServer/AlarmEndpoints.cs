@@ -47,8 +47,10 @@ public sealed partial class FarmState
     }
 
     /// <summary>A station's pumps, channels and sensors are in fault while it has an active alarm.</summary>
+    public bool HasFault(int stationNo) => ActiveAlarmCount(stationNo) > 0;
+
     public bool HasFault(string stationName)
-        => Seed.Stations.FirstOrDefault(s => s.Name == stationName) is { } s && ActiveAlarmCount(s.StationNo) > 0;
+        => Seed.Stations.FirstOrDefault(s => s.Name == stationName) is { } s && HasFault(s.StationNo);
 
     /// <summary>Removes one alarm; false when it isn't active.</summary>
     public bool DismissAlarm(long id)

@@ -163,11 +163,11 @@ public sealed partial class FarmState
     };
 
     /// <summary>The overview's fertiliser lines of a program: its channels' readings as text.</summary>
-    private List<object> FertilizersOf(long programId, DateTime now)
+    private List<object> FertilizersOf(ProgramSeed program, DateTime now)
     {
-        var injecting = ProgramStateOf(programId, now) == "Running";
-        var fault = HasFault(Seed.Irrigation.Programs.First(p => p.Id == programId).StationName);
-        return Seed.Fertigation.Channels.Where(c => c.ValveProgramId == programId).Select(c => (object)new
+        var injecting = ProgramStateOf(program.Id, now) == "Running";
+        var fault = HasFault(program.StationName);
+        return Seed.Fertigation.Channels.Where(c => c.ValveProgramId == program.Id).Select(c => (object)new
         {
             c.Name,
             Product = c.Product ?? "",

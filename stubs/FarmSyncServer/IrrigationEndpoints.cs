@@ -188,7 +188,7 @@ public sealed partial class FarmState
                 HasFault = HasFault(p.StationName),
                 Readings = run.State == "Running" ? x.Readings : [],
             }).ToList(),
-            Fertilizers = FertilizersOf(p.Id, now),
+            Fertilizers = FertilizersOf(p, now),
         };
     }
 

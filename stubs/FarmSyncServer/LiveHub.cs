@@ -23,7 +23,7 @@ public sealed partial class FarmState
     /// while its station has an active alarm.
     /// </summary>
     public List<(long Id, decimal Value, string? Unit, bool Fault)> LiveSensorValues(DateTime now)
-        => Seed.Fertigation.Channels.SelectMany(c => c.Sensors.Select(s => (s.SensorId, FertSensorValue(c, s, now), s.Unit, ActiveAlarmCount(s.StationNo) > 0)))
+        => Seed.Fertigation.Channels.SelectMany(c => c.Sensors.Select(s => (s.SensorId, FertSensorValue(c, s, now), s.Unit, HasFault(s.StationNo))))
             .Concat(WeatherSensorValues(now)).ToList();
 }
 

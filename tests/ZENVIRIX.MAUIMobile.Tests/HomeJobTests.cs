@@ -1,4 +1,3 @@
-using ZENVIRIX.MAUIMobile.Models;
 using ZENVIRIX.MAUIMobile.Services;
 
 namespace ZENVIRIX.MAUIMobile.Tests;
