@@ -41,7 +41,7 @@ public partial class CameraPreview : ContentView
     private long _lastDisplayMs = 0;
     private const int MinDisplayIntervalMs = 80;
 
-    private readonly object _frameLock = new();
+    private readonly Lock _frameLock = new();
     private SKBitmap? _latestBitmap;
 
     public event EventHandler<FrameReadyEventArgs>? FrameReady;
@@ -180,6 +180,14 @@ public partial class CameraPreview : ContentView
 
         var result = await NativeCamera.StartCameraAsync(_resolution);
 
+        // An unload during the start skipped the stop, as the camera was not yet marked started; the
+        // watchdog starts it again once the view is back.
+        if (result == CameraResult.Success && _unloaded)
+        {
+            try { await NativeCamera.StopCameraAsync(); } catch { }
+            return;
+        }
+
         if (result == CameraResult.Success)
         {
             _cameraStarted = true;
@@ -283,10 +291,11 @@ public partial class CameraPreview : ContentView
 
                 var takeTask = NativeCamera.TakePhotoAsync();
                 // TakePhotoAsync can hang; after CaptureTimeoutMs (3000 ms) the frame is dropped
-                // and takeTask is left running. Because _lastGoodFrameMs is not updated, repeated
-                // timeouts end in a watchdog restart.
+                // and takeTask is left running, its stream disposed if it completes. Because
+                // _lastGoodFrameMs is not updated, repeated timeouts end in a watchdog restart.
                 if (await Task.WhenAny(takeTask, Task.Delay(CaptureTimeoutMs)) != takeTask)
                 {
+                    takeTask.GetAwaiter().OnCompleted(() => { if (takeTask.IsCompletedSuccessfully) takeTask.Result?.Dispose(); });
                     ReportDroppedFrame();
                     return;
                 }
@@ -428,8 +437,8 @@ public partial class CameraPreview : ContentView
             return;
         }
 
-        // The bitmap is swapped under the lock; the old one is disposed here, so PaintSurface must
-        // take its reference under the same lock.
+        // The bitmap is swapped under the lock; the old one is disposed here, so PaintSurface holds
+        // the same lock while it draws.
         lock (_frameLock)
         {
             _latestBitmap?.Dispose();
@@ -447,11 +456,10 @@ public partial class CameraPreview : ContentView
         var canvas = e.Surface.Canvas;
         canvas.Clear(SKColors.Black);
 
-        SKBitmap? bitmap;
-        lock (_frameLock)
-        {
-            bitmap = _latestBitmap;
-        }
+        // The lock is held until the bitmap is drawn, so DisplayJpeg or an unload cannot dispose it
+        // mid-draw.
+        using var frameScope = _frameLock.EnterScope();
+        var bitmap = _latestBitmap;
 
         if (bitmap == null)
             return;

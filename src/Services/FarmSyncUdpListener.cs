@@ -16,7 +16,7 @@ namespace ZENVIRIX.MAUIMobile.Services;
 ///   offset 2  uint16  station number
 ///   offset 4  then, per sensor, 4 bytes:
 ///             uint16  sensor number
-///             int16   raw value (unscaled; negative = invalid)
+///             int16   raw value (unscaled)
 /// </code>
 /// A datagram shorter than 4 bytes, or whose sensor part is not a whole number of 4-byte pairs, is
 /// ignored. The listener binds the port in preference <see cref="PortKey"/> (default

@@ -14,6 +14,7 @@ public class GpsSmoother
     private const double StraightLogIntervalSeconds = 10.0;
 
     private (double X, double Y)? _lastAcceptedPosition;
+    private (double X, double Y)? _lastAcceptedRawPosition;
     private DateTimeOffset? _lastAcceptedTimestamp;
     private double? _smoothedSpeedKmh;
     private DateTimeOffset? _lastLoggedTimestamp;
@@ -28,6 +29,7 @@ public class GpsSmoother
     public void Reset()
     {
         _lastAcceptedPosition = null;
+        _lastAcceptedRawPosition = null;
         _lastAcceptedTimestamp = null;
         _smoothedSpeedKmh = null;
         _lastLoggedTimestamp = null;
@@ -41,17 +43,20 @@ public class GpsSmoother
     public (double X, double Y)? FilterPosition(double rawX, double rawY, DateTimeOffset timestamp)
     {
         // The first reading after Reset is accepted unfiltered and becomes the anchor.
-        if (_lastAcceptedPosition is not var (prevX, prevY) || _lastAcceptedTimestamp is not { } prevTime)
+        if (_lastAcceptedPosition is not var (prevX, prevY) || _lastAcceptedTimestamp is not { } prevTime
+            || _lastAcceptedRawPosition is not var (prevRawX, prevRawY))
         {
             _lastAcceptedPosition = (rawX, rawY);
+            _lastAcceptedRawPosition = (rawX, rawY);
             _lastAcceptedTimestamp = timestamp;
             return (rawX, rawY);
         }
 
         // The interval is floored at 0.1 s so duplicate or out-of-order timestamps cannot divide
-        // by zero or go negative.
+        // by zero or go negative. The jump is measured between raw readings, as the smoothed point
+        // lags behind a moving vehicle.
         double dt = Math.Max(0.1, (timestamp - prevTime).TotalSeconds);
-        double distMeters = Math.Sqrt((rawX - prevX) * (rawX - prevX) + (rawY - prevY) * (rawY - prevY));
+        double distMeters = Math.Sqrt((rawX - prevRawX) * (rawX - prevRawX) + (rawY - prevRawY) * (rawY - prevRawY));
         double speedKmh = distMeters / dt * 3.6;
 
         // 60 km/h works out to about 16.7 m per second; a rejected reading leaves the state as it
@@ -64,6 +69,7 @@ public class GpsSmoother
         double smoothedX = prevX + PositionSmoothingFactor * (rawX - prevX);
         double smoothedY = prevY + PositionSmoothingFactor * (rawY - prevY);
         _lastAcceptedPosition = (smoothedX, smoothedY);
+        _lastAcceptedRawPosition = (rawX, rawY);
         _lastAcceptedTimestamp = timestamp;
         return (smoothedX, smoothedY);
     }

@@ -25,10 +25,8 @@ public static class SensorScaling
     // the value blank, not write 0.
     public static decimal? Convert(FertigationSensor s, short raw)
     {
-        // Negative raws are invalid, so null is returned and the value is left blank.
-        if (raw < 0) return null;
-
-        decimal value = s.RawValueType == CompactFloatType && raw >= 0
+        // A compact-float raw is its 16 bits read unsigned; any other raw is a signed reading.
+        decimal value = s.RawValueType == CompactFloatType
             ? (decimal)DecodeCompactFloat((ushort)raw)
             : raw;
 

@@ -287,15 +287,18 @@ public class SimulatedGpsSource : IGpsSource
 
     public Task<bool> StartAsync()
     {
-        // A second Start while already running is a no-op that still reports success.
-        if (_loopTask is not null)
+        // A second Start while still running is a no-op that still reports success; a run that
+        // reached the end of its path starts again.
+        if (_loopTask is { IsCompleted: false })
         {
             return Task.FromResult(true);
         }
 
         _cts = new CancellationTokenSource();
         StatusChanged?.Invoke(this, "Simulated GPS");
-        _loopTask = Task.Run(() => RunLoopAsync(_cts.Token));
+        // The token is read here, so a Stop or restart before the loop runs cannot swap or clear it.
+        var token = _cts.Token;
+        _loopTask = Task.Run(() => RunLoopAsync(token));
         return Task.FromResult(true);
     }
 

@@ -90,7 +90,8 @@ namespace ZENVIRIX.MAUIMobile.Services
                 {
                     // Track ids only ever grow; Reset clears the tracks but not the counter, so
                     // ids are not reused after a reset.
-                    var newTrack = new Track(_nextId++, det);
+                    // Marked matched, so a second detection of the same object doesn't update it too.
+                    var newTrack = new Track(_nextId++, det) { MatchedThisFrame = true };
                     _tracks.Add(newTrack);
                 }
             }

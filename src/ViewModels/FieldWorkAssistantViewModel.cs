@@ -259,9 +259,9 @@ public class FieldWorkAssistantViewModel : INotifyPropertyChanged
         }
 
         // Subscribed once here; calling InitializeAsync again without Teardown would subscribe
-        // twice. The status lambda is never unsubscribed.
+        // twice.
         _gps.FixReceived += OnFixReceived;
-        _gps.StatusChanged += (_, status) => GpsStatus = status;
+        _gps.StatusChanged += OnStatusChanged;
         if (!await _gps.StartAsync()) GpsStatus = "GPS unavailable";
 
         _uiTimer = Application.Current!.Dispatcher.CreateTimer();
@@ -277,8 +277,11 @@ public class FieldWorkAssistantViewModel : INotifyPropertyChanged
     {
         _uiTimer?.Stop();
         _gps.FixReceived -= OnFixReceived;
+        _gps.StatusChanged -= OnStatusChanged;
         _gps.Stop();
     }
+
+    private void OnStatusChanged(object? sender, string status) => GpsStatus = status;
 
     private async Task ToggleTrackingAsync()
     {
@@ -387,7 +390,7 @@ public class FieldWorkAssistantViewModel : INotifyPropertyChanged
             // Not awaited; the continuation runs on the captured UI context so the status
             // properties are raised on the UI thread. t.Result is only read when the task did not
             // fault.
-            _syncService.TryUploadAsync(endedSession).ContinueWith(t =>
+            _syncService.TryUploadAsync(endedSession).ContinueWith(async t =>
             {
                 var ok = !t.IsFaulted && t.Result;
                 LastSyncStatusLabel = ok
@@ -396,6 +399,12 @@ public class FieldWorkAssistantViewModel : INotifyPropertyChanged
                 OnPropertyChanged(nameof(LastSyncStatusLabel));
                 OnPropertyChanged(nameof(HasLastSyncStatus));
                 OnPropertyChanged(nameof(LastSyncStatusColor));
+                // Recounted as on opening, so fixes this upload sent leave the offline banner.
+                OfflineQueuedCount = 0;
+                foreach (var s in await _store.GetUnsyncedFieldWorkSessionsAsync())
+                    OfflineQueuedCount += (await _store.GetFixesForSessionAsync(s.Id)).Count(f => !f.Synced);
+                OnPropertyChanged(nameof(OfflineLabel));
+                OnPropertyChanged(nameof(OfflineColor));
             }, TaskScheduler.FromCurrentSynchronizationContext());
         }
 
@@ -563,7 +572,7 @@ public class FieldWorkAssistantViewModel : INotifyPropertyChanged
             Longitude = fix.Longitude,
             SpeedKmh = fix.SpeedKmh,
             HeadingDeg = fix.HeadingDeg,
-            IsSpraying = true
+            IsSpraying = IsWorking
         });
         OfflineQueuedCount++;
     }

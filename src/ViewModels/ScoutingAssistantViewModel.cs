@@ -128,9 +128,7 @@ public class ScoutingAssistantViewModel : INotifyPropertyChanged
         _isWalking = true;
 
         _gps.FixReceived += OnFixReceived;
-        // This lambda is never unsubscribed in Teardown, so calling InitializeAsync again adds
-        // another handler.
-        _gps.StatusChanged += (_, status) => GpsStatus = status;
+        _gps.StatusChanged += OnStatusChanged;
 
         if (!await _gps.StartAsync())
             GpsStatus = "GPS unavailable";
@@ -153,8 +151,11 @@ public class ScoutingAssistantViewModel : INotifyPropertyChanged
         _isWalking = false;
         _uiTimer?.Stop();
         _gps.FixReceived -= OnFixReceived;
+        _gps.StatusChanged -= OnStatusChanged;
         _gps.Stop();
     }
+
+    private void OnStatusChanged(object? sender, string status) => GpsStatus = status;
 
     // ──────────────────────────────────────────────────────────
     // GPS fix

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using Microsoft.Maui.ApplicationModel;
 using SkiaSharp;
 using ZENVIRIX.MAUIMobile.Controls;
@@ -24,9 +25,10 @@ public partial class ClockPage : ContentPage
     /// </summary>
     DateTime _globalPauseUntilUtc = DateTime.MinValue;            // bulk cap after ANY clock
     /// <summary>
-    /// Keyed by employee ID; entries are never removed except after a failed clock.
+    /// Keyed by employee ID; entries are never removed except after a failed clock. Concurrent, as
+    /// the frame thread writes it while the banner tick reads it.
     /// </summary>
-    readonly Dictionary<long, DateTime> _lastAutoClockUtc = [];   // anti-thrash per worker
+    readonly ConcurrentDictionary<long, DateTime> _lastAutoClockUtc = new();   // anti-thrash per worker
 
     // -- Smart recognition tuning --------------------------------------
     const double HoldSeconds = 2;                 // dwell inside the scan oval
@@ -144,7 +146,7 @@ public partial class ClockPage : ContentPage
     string _seenText = "";
     string _seenWaitText = "";      // "Can clock … in N s"
     IDispatcherTimer? _seenTimer;
-    readonly Dictionary<long, bool> _lastClockWasOut = [];
+    readonly ConcurrentDictionary<long, bool> _lastClockWasOut = new();
 
     void UpdateSeen(bool facePresent, long? matchId)
     {
@@ -442,7 +444,7 @@ public partial class ClockPage : ContentPage
         {
             // A failed clock removes the lockout the hold just stamped, so the worker can try
             // again at once.
-            _lastAutoClockUtc.Remove(employeeId);   // let this worker retry right away
+            _lastAutoClockUtc.TryRemove(employeeId, out _);   // let this worker retry right away
             SetStatus("Clock failed - check you're online and signed in.");
             ShowResult("NOT CLOCKED", "Try again", "", "#E5484D", "Clock failed. Please try again.");
             return;

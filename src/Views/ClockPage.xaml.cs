@@ -88,6 +88,11 @@ public partial class ClockPage : ContentPage
         if (!_face.IsReady)
             StatusLabel.Text = "Face model not installed on this device - add face_embedder.onnx to the app.";
 
+        // Only one timer is created even if the page appears again, because StartLocationTimer
+        // returns early when one exists. It starts before the awaits below, so leaving meanwhile
+        // still stops it.
+        StartLocationTimer();
+
         // Syncs before loading so the gallery includes faces enrolled on other devices; an empty
         // template list leaves every frame unmatched.
         await _data.SyncAsync();
@@ -100,9 +105,6 @@ public partial class ClockPage : ContentPage
             SetStatus("Ready - look at the camera to clock in or out.");
 
         await RefreshLocationAsync();
-        // Only one timer is created even if the page appears again, because StartLocationTimer
-        // returns early when one exists.
-        StartLocationTimer();
     }
 
     protected override void OnDisappearing()

@@ -115,8 +115,9 @@ public partial class EmployeeEnrollmentPage : BaseContentPage
             if (descriptor is null) { SetStatus("Couldn't read a face - try again, keep the face centred and well lit."); return; }
             SetStatus("Enrolling...");
             var ok = await _data.EnrollAsync(emp.EmployeeID, descriptor);
-            // Reloading rebuilds the picker items so the ✓ marker shows the new template.
-            if (ok) { SetStatus($"Enrolled {emp.DisplayName}."); await LoadEmployeesAsync(); }
+            // Reloading rebuilds the picker items, on the UI thread, so the ✓ marker shows the new
+            // template.
+            if (ok) { SetStatus($"Enrolled {emp.DisplayName}."); await MainThread.InvokeOnMainThreadAsync(LoadEmployeesAsync); }
             else SetStatus("Enrolment failed - check you're online and signed in.");
         }
         catch (Exception ex) { SetStatus("Error: " + ex.Message); }

@@ -17,13 +17,13 @@ public partial class FieldIrrigationAssistantPage : BaseContentPage
     protected override async void OnAppearing()
     {
         base.OnAppearing();
-        // The timer is created only after the first load completes, so that load is not repeated
-        // by an early tick.
-        await LoadAsync();
+        // The timer starts before the first load, so leaving while that load awaits still stops
+        // it; its first tick comes 60 seconds later.
         _refreshTimer = Application.Current!.Dispatcher.CreateTimer();
         _refreshTimer.Interval = TimeSpan.FromSeconds(60);
         _refreshTimer.Tick += async (_, _) => await LoadAsync();
         _refreshTimer.Start();
+        await LoadAsync();
     }
 
     protected override void OnDisappearing()

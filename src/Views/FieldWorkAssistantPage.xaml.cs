@@ -184,6 +184,9 @@ public partial class FieldWorkAssistantPage : BaseContentPage
 
     private void OnMapChanged(object? sender, EventArgs e)
     {
+        // The drawables are set on the UI thread, where they are drawn, whatever thread raised
+        // MapChanged.
+        if (!MainThread.IsMainThread) { MainThread.BeginInvokeOnMainThread(() => OnMapChanged(sender, e)); return; }
         _mapDrawable.DrivePath = _vm.DrivePath;
         _mapDrawable.CoveragePath = _vm.CoveragePath;
         _mapDrawable.WidthMeters = _vm.WorkingWidthM;
@@ -203,8 +206,7 @@ public partial class FieldWorkAssistantPage : BaseContentPage
             : null;
         _lightbarDrawable.CrossTrackMeters = _vm.CrossTrackMeters;
 
-        // Only the redraw requests go to the main thread. The drawable properties above are set on
-        // whichever thread raised MapChanged.
+        // Invalidate must run on the UI thread.
         MainThread.BeginInvokeOnMainThread(() =>
         {
             MapViewSimple.Invalidate();

@@ -81,7 +81,15 @@ public partial class FinishSprayFieldPage : BaseContentPage
 
         // Navigation back happens only after the save completes; an exception here leaves the page
         // open.
-        await _vm.FinishFieldAsync(eqId, opId, weather);
+        try
+        {
+            await _vm.FinishFieldAsync(eqId, opId, weather);
+        }
+        catch (Exception)
+        {
+            await DisplayAlert("Finish field", "Couldn't save the finish - please try again.", "OK");
+            return;
+        }
         await Shell.Current.GoToAsync("..");
     }
 

@@ -35,6 +35,8 @@ public partial class FuelAssistantPage : BaseContentPage
 
         OfflineLabel.IsVisible = false;
         ContentLayout.IsVisible = true;
+        // A fueling session still running when the page was left polls again.
+        if (StopButton.IsVisible) _pollTimer?.Start();
 
         // Token is dereferenced on the assumption that being logged in means a token is present.
         var meta = await _apiClient.GetFuelMetaDataAsync(_session.ServerUrl, _session.Token!.Value);
@@ -58,7 +60,7 @@ public partial class FuelAssistantPage : BaseContentPage
     protected override void OnDisappearing()
     {
         base.OnDisappearing();
-        // Stops polling while the page is off screen.
+        // Stops polling while the page is off screen; OnAppearing restarts it.
         _pollTimer?.Stop();
     }
 
@@ -128,7 +130,7 @@ public partial class FuelAssistantPage : BaseContentPage
         // amber for every other stage.
         StageDot.Color = info.FuelingStage switch
         {
-            "Feuling" => Color.FromArgb("#3AC47D"),
+            "Fueling" => Color.FromArgb("#3AC47D"),
             "Stopped" => Color.FromArgb("#808080"),
             _ when info.FuelingStage.StartsWith("Comms Failure") => Color.FromArgb("#D92550"),
             _ => Color.FromArgb("#F7B924")

@@ -41,6 +41,8 @@ public partial class MainPage : ContentPage
 
     private void OnLoaded(object? sender, EventArgs e)
     {
+        // Removed first, so loading the page again doesn't handle each frame twice.
+        Camera.FrameReady -= Camera_FrameReady;
         Camera.FrameReady += Camera_FrameReady;
         _ = CheckArCoreAsync();
     }

@@ -78,8 +78,9 @@ namespace ZENVIRIX.MAUIMobile.Views
                 // requested.
                 OverlayView.Invalidate();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                System.Diagnostics.Debug.WriteLine($"[OrchardTestPage] load failed: {ex}");
             }
         }
 

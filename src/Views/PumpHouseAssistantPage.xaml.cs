@@ -22,17 +22,16 @@ public partial class PumpHouseAssistantPage : BaseContentPage
     protected override async void OnAppearing()
     {
         base.OnAppearing();
-        // The first load runs before the timer starts, so the first automatic refresh comes 60
-        // seconds after the initial data is shown.
-        await LoadAsync();
-
         // Each appearance creates a new timer; the one from an earlier visit was only stopped on
         // disappearing, so returning to the page gives a fresh timer rather than restarting the
-        // old one.
+        // old one. It starts before the first load, so leaving while that load awaits still stops
+        // it; the first automatic refresh comes 60 seconds after appearing.
         _refreshTimer = Application.Current!.Dispatcher.CreateTimer();
         _refreshTimer.Interval = TimeSpan.FromSeconds(60);
         _refreshTimer.Tick += async (_, _) => await LoadAsync();
         _refreshTimer.Start();
+
+        await LoadAsync();
     }
 
     protected override void OnDisappearing()

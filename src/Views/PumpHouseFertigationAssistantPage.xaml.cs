@@ -77,8 +77,8 @@ public partial class PumpHouseFertigationAssistantPage : BaseContentPage
         _udp.Start();
         // Forces an immediate poll on every return to the page.
         _nextPollUtc = DateTime.MinValue;
-        await LoadValveProgramsAsync();
 
+        // Started before the programs load, so leaving while they load still stops it.
         _uiTimer ??= Dispatcher.CreateTimer();
         _uiTimer.Interval = TimeSpan.FromSeconds(1);
         // Unsubscribing first keeps repeated appearances from attaching OnTick twice to the reused
@@ -86,9 +86,11 @@ public partial class PumpHouseFertigationAssistantPage : BaseContentPage
         _uiTimer.Tick -= OnTick;
         _uiTimer.Tick += OnTick;
         _uiTimer.Start();
+        await LoadValveProgramsAsync();
 
-        // Renders at once instead of waiting a second for the first tick.
-        OnTick(null, EventArgs.Empty);
+        // Renders at once instead of waiting a second for the first tick, unless the page was left
+        // meanwhile.
+        if (_uiTimer.IsRunning) OnTick(null, EventArgs.Empty);
     }
 
     protected override async void OnDisappearing()
@@ -156,9 +158,12 @@ public partial class PumpHouseFertigationAssistantPage : BaseContentPage
         _nextPollUtc = DateTime.UtcNow.AddSeconds(ServerPollSeconds);
         try
         {
+            var programId = _selectedProgramId;
             var data = _session.IsLoggedIn
-                ? await _api.GetFertigationChannelsAsync(_session.ServerUrl, _session.Token!.Value, _selectedProgramId)
+                ? await _api.GetFertigationChannelsAsync(_session.ServerUrl, _session.Token!.Value, programId)
                 : null;
+            // A reply for a program no longer selected is dropped, and the selected one is polled next.
+            if (programId != _selectedProgramId) { _nextPollUtc = DateTime.MinValue; return; }
             _serverOk = data != null;
             if (data != null)
             {

@@ -29,6 +29,7 @@ public partial class PumpHouseOverviewPage : BaseContentPage
     private IDispatcherTimer? _timer;
     private bool _loading;
     private bool _showStopped;
+    private bool _lastFetchOk;
     private IrrigationOverview? _data;
 
     public PumpHouseOverviewPage(FarmSyncApiClient api, FarmSyncSessionService session)
@@ -80,6 +81,7 @@ public partial class PumpHouseOverviewPage : BaseContentPage
             // A failed fetch keeps the last good data, so the cards stay on screen and the summary
             // shows "last known (offline)" instead of clearing.
             if (fresh != null) _data = fresh;
+            _lastFetchOk = fresh != null;
             Render(fresh != null);
         }
         finally
@@ -356,9 +358,9 @@ public partial class PumpHouseOverviewPage : BaseContentPage
     private void OnToggleStopped(object? sender, EventArgs e)
     {
         _showStopped = !_showStopped;
-        // The toggle re-renders from cached _data without fetching. It passes true, so the summary
-        // gets a fresh timestamp and never the offline note, even when the data is stale.
-        Render(true);
+        // The toggle re-renders from cached _data without fetching, keeping the last fetch's
+        // live or offline summary.
+        Render(_lastFetchOk);
     }
 
     private async void OnPauseResumeClicked(object? sender, EventArgs e)
@@ -415,7 +417,7 @@ public partial class PumpHouseOverviewPage : BaseContentPage
             if (input == null) return;
             // The accepted range is 1..500 percent. Decimals are parsed with the invariant
             // culture, so "80.5" works but "80,5" does not.
-            if (!decimal.TryParse(input.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out var pct)
+            if (!decimal.TryParse(input.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var pct)
                 || pct < 1 || pct > 500)
             {
                 await DisplayAlert("Run time override", "Enter a percentage between 1 and 500.", "OK");

@@ -88,6 +88,9 @@ public partial class ScoutingAssistantPage : BaseContentPage
 
     private void OnMapChanged(object? sender, System.EventArgs e)
     {
+        // The drawables are set on the UI thread, where they are drawn, whatever thread raised
+        // MapChanged.
+        if (!MainThread.IsMainThread) { MainThread.BeginInvokeOnMainThread(() => OnMapChanged(sender, e)); return; }
         _mapDrawable.TrackPoints  = _vm.TrackPoints;
         _mapDrawable.RecordPoints = _vm.RecordPoints;
         // With no track points the marker position falls back to 0,0.

@@ -165,6 +165,9 @@ public partial class SprayAssistantPage : BaseContentPage
 
     private void OnMapChanged(object? sender, EventArgs e)
     {
+        // The drawables are set on the UI thread, where they are drawn, whatever thread raised
+        // MapChanged.
+        if (!MainThread.IsMainThread) { MainThread.BeginInvokeOnMainThread(() => OnMapChanged(sender, e)); return; }
         _mapDrawable.DrivePath = _vm.DrivePath;
         _mapDrawable.CoveragePath = _vm.CoveragePath;
         _mapDrawable.WidthMeters = _vm.SprayWidthM;
@@ -182,8 +185,7 @@ public partial class SprayAssistantPage : BaseContentPage
             ? (_vm.CrossTrackTargetX.Value, _vm.CrossTrackTargetY.Value)
             : null;
         _lightbarDrawable.CrossTrackMeters = _vm.CrossTrackMeters;
-        // Property updates above run on whatever thread raised MapChanged; only the redraws are
-        // marshalled to the UI thread, since Invalidate must run there.
+        // Invalidate must run on the UI thread.
         MainThread.BeginInvokeOnMainThread(() =>
         {
             MapView.Invalidate();

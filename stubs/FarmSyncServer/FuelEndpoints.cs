@@ -114,7 +114,7 @@ public static partial class Endpoints
             f.Liters,
             MeterReading = running ? tank.MeterReading + f.Liters : tank.MeterReading,
             TankLevelPercentage = state.LevelPercentage(tank, running ? f.Liters : 0),
-            FuelingStage = !running ? "Stopped" : tank.PumpOnline ? "Feuling" : "Comms Failure - pump not responding",
+            FuelingStage = !running ? "Stopped" : tank.PumpOnline ? "Fueling" : "Comms Failure - pump not responding",
         });
     }
 }

@@ -84,11 +84,16 @@ public class FieldWorkTests
         Assert.True(await Read(() => vm.BinPercent) < 100);
 
         await app.SendAsync("tap WORK OFF");
-        await DriveAsync(20, 180);
+        await DriveAsync(20, 0);
         Assert.Equal(area, await Read(() => vm.AreaCoveredHa));
         await app.SendAsync("tap WORK ON");
         await DriveAsync(20, 0);
         Assert.True(await Read(() => vm.AreaCoveredHa) > area);
+        // The turn logged a fix while work was off: it is not marked as worked.
+        var store = app.Services.GetRequiredService<LocalDataStore>();
+        var fixes = await store.GetFixesForSessionAsync(Assert.Single(await store.GetUnsyncedFieldWorkSessionsAsync()).Id);
+        Assert.Contains(fixes, f => !f.IsSpraying);
+        Assert.Contains(fixes, f => f.IsSpraying);
         Assert.Contains("100 kg remaining", await app.SendAsync("tap Refill Bin"));
 
         await app.SendAsync("tap STOP");
@@ -98,6 +103,17 @@ public class FieldWorkTests
         Assert.NotNull(activity.EndedAt);
         Assert.True(server.State.LocationFixes.Count >= 2);
         Assert.All(server.State.LocationFixes.Values, f => Assert.Equal(1, f.EquipmentId));
+    }
+
+    [Fact]
+    public void Smoother_KeepsASteady30KmhDrive_AndDropsAJump()
+    {
+        var smoother = new GpsSmoother();
+        var start = DateTimeOffset.UtcNow;
+        // 30 km/h is 8.33 m a second: every fix is kept, however far the smoothed point lags.
+        for (var i = 0; i < 10; i++)
+            Assert.NotNull(smoother.FilterPosition(0, i * 8.33, start.AddSeconds(i)));
+        Assert.Null(smoother.FilterPosition(0, 9 * 8.33 + 100, start.AddSeconds(10)));
     }
 
     [Fact]

@@ -16,8 +16,12 @@ public class FuelJobTests : HostJobTest
         Assert.Contains("TANK LEVEL\n64%", screen);
 
         screen = await Do("tap Start Fueling", "wait 2.5");
-        Assert.Contains("Feuling", screen);
-        Assert.True(Litres(screen) > 0);
+        Assert.Contains("Fueling", screen);
+        var litres = Litres(screen);
+        Assert.True(litres > 0);
+        // Leaving the page and coming back keeps the status polling.
+        await Do("go //StartPage", "go //StartPage/FuelAssistantPage");
+        Assert.True(Litres(await Do("wait 2.5")) > litres);
         screen = await Do("tap Stop Fueling");
         Assert.Contains("Stopped", screen);
         Assert.Contains("Fueling finished", screen);

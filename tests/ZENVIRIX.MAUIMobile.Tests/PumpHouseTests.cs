@@ -1,10 +1,12 @@
 using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using FarmSyncServer;
 using MauiHost;
 using Microsoft.Extensions.DependencyInjection;
 using ZENVIRIX.MAUIMobile.Services;
+using ZENVIRIX.MAUIMobile.Views;
 
 namespace ZENVIRIX.MAUIMobile.Tests;
 
@@ -69,6 +71,11 @@ public class PumpHousePageTests : IAsyncLifetime
 
         await _host.SendAsync("tap ▶  Start");
         await _host.SendAsync("answer Start with run time %");
+        // A comma is no decimal point here: "45,5" is refused, not read as 455.
+        Assert.Contains("Enter a percentage between 1 and 500.", await _host.SendAsync("answer 45,5"));
+        await _host.SendAsync("answer OK");
+        await _host.SendAsync("tap ▶  Start");
+        await _host.SendAsync("answer Start with run time %");
         await _host.SendAsync("answer 80");
         screen = await UntilAsync("1 running · 1 paused · 2 stopped");
         Assert.Contains("Block A drip\nPump House 1 · step 1 of 3 · 0% · 168 min left · run time 80%", screen);
@@ -86,6 +93,19 @@ public class PumpHousePageTests : IAsyncLifetime
         screen = await _host.SendAsync("tap Refresh");
         Assert.Contains("Offline - last known schedule as of", screen);
         Assert.Contains("IV1 on CH1 on ST12\nOPEN NOW", screen);
+
+        // Leaving while the first load still waits on the network stops the minute's refresh too.
+        await _host.SendAsync("go //StartPage");
+        var silent = new TcpListener(IPAddress.Loopback, new Uri(_host.ServerUrl).Port);   // takes the connection, never answers
+        silent.Start();
+        await _host.SendAsync("go //StartPage/FieldIrrigationAssistantPage");
+        await _host.SendAsync("go //StartPage");
+        silent.Stop();
+        await _host.SendAsync("wait 1");
+        var page = _host.Services.GetRequiredService<FieldIrrigationAssistantPage>();
+        var timer = (IDispatcherTimer)typeof(FieldIrrigationAssistantPage)
+            .GetField("_refreshTimer", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(page)!;
+        Assert.False(timer.IsRunning);
     }
 
     [Fact]
@@ -198,7 +218,7 @@ public class PumpHouseRuleTests
         try
         {
             Assert.Null(listener.LastFrameUtc);
-            // network 1, station 5: sensor 1 = 4000, sensor 2 = -1 (invalid)
+            // network 1, station 5: sensor 1 = 4000, sensor 2 = -1
             byte[] frame = [0, 1, 0, 5, 0, 1, 0x0F, 0xA0, 0, 2, 0xFF, 0xFF];
             using var sender = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
             await sender.SendAsync(frame, new IPEndPoint(IPAddress.Loopback, port));
