@@ -249,14 +249,7 @@ public class FieldWorkAssistantViewModel : INotifyPropertyChanged
 
         // Recount leftover unsynced fixes from earlier sessions so the offline
         // banner is accurate on reopen.
-        var stale = await _store.GetUnsyncedFieldWorkSessionsAsync();
-        // Counts unsynced fixes, not sessions; a session with all fixes synced adds nothing.
-        OfflineQueuedCount = 0;
-        foreach (var s in stale)
-        {
-            var fixes = await _store.GetFixesForSessionAsync(s.Id);
-            OfflineQueuedCount += fixes.Count(f => !f.Synced);
-        }
+        await RecountOfflineQueuedAsync();
 
         // Subscribed once here; calling InitializeAsync again without Teardown would subscribe
         // twice.
@@ -282,6 +275,18 @@ public class FieldWorkAssistantViewModel : INotifyPropertyChanged
     }
 
     private void OnStatusChanged(object? sender, string status) => GpsStatus = status;
+
+    private async Task RecountOfflineQueuedAsync()
+    {
+        var stale = await _store.GetUnsyncedFieldWorkSessionsAsync();
+        // Counts unsynced fixes, not sessions; a session with all fixes synced adds nothing.
+        OfflineQueuedCount = 0;
+        foreach (var s in stale)
+        {
+            var fixes = await _store.GetFixesForSessionAsync(s.Id);
+            OfflineQueuedCount += fixes.Count(f => !f.Synced);
+        }
+    }
 
     private async Task ToggleTrackingAsync()
     {
@@ -400,9 +405,7 @@ public class FieldWorkAssistantViewModel : INotifyPropertyChanged
                 OnPropertyChanged(nameof(HasLastSyncStatus));
                 OnPropertyChanged(nameof(LastSyncStatusColor));
                 // Recounted as on opening, so fixes this upload sent leave the offline banner.
-                OfflineQueuedCount = 0;
-                foreach (var s in await _store.GetUnsyncedFieldWorkSessionsAsync())
-                    OfflineQueuedCount += (await _store.GetFixesForSessionAsync(s.Id)).Count(f => !f.Synced);
+                await RecountOfflineQueuedAsync();
                 OnPropertyChanged(nameof(OfflineLabel));
                 OnPropertyChanged(nameof(OfflineColor));
             }, TaskScheduler.FromCurrentSynchronizationContext());

@@ -166,9 +166,7 @@ public class SprayAssistantViewModel : INotifyPropertyChanged
         ValidationMessage = null;
 
         // Recount leftover unsynced fixes so the offline banner is accurate on reopen.
-        _offlineQueuedCount = 0;
-        foreach (var s in await _store.GetUnsyncedSessionsAsync())
-            _offlineQueuedCount += (await _store.GetUnsyncedFixesAsync(s.Id)).Count;
+        await RecountOfflineQueuedAsync();
         await RefreshFinishStateAsync();
 
         _gps.FixReceived += OnFixReceived;
@@ -197,6 +195,14 @@ public class SprayAssistantViewModel : INotifyPropertyChanged
     }
 
     private void OnStatusChanged(object? sender, string status) => GpsStatus = status;
+
+    /// <summary>Unsynced fixes across every session not yet uploaded, for the offline banner.</summary>
+    private async Task RecountOfflineQueuedAsync()
+    {
+        _offlineQueuedCount = 0;
+        foreach (var s in await _store.GetUnsyncedSessionsAsync())
+            _offlineQueuedCount += (await _store.GetUnsyncedFixesAsync(s.Id)).Count;
+    }
 
     private async Task ToggleSprayingAsync()
     {
@@ -284,9 +290,7 @@ public class SprayAssistantViewModel : INotifyPropertyChanged
         LastSyncStatusLabel = ok
             ? "Synced to FarmSync"
             : "Sync failed - will retry from Sync Now (check sign-in / connection)";
-        _offlineQueuedCount = 0;
-        foreach (var s in await _store.GetUnsyncedSessionsAsync())
-            _offlineQueuedCount += (await _store.GetUnsyncedFixesAsync(s.Id)).Count;
+        await RecountOfflineQueuedAsync();
         RecomputeDerivedValues();
     }
 
