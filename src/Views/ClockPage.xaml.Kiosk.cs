@@ -180,13 +180,13 @@ public partial class ClockPage : ContentPage
             SaverToday.IsVisible = true;
         }
 
-        WeatherForecastDay? tom = days.FirstOrDefault(d => d.Date.Date == DateTime.Today.AddDays(1));
-        if (tom is not null)
+        WeatherForecastDay? tomorrow = days.FirstOrDefault(d => d.Date.Date == DateTime.Today.AddDays(1));
+        if (tomorrow is not null)
         {
             SaverTomorrow.Text =
-                $"Tomorrow: {tom.SymbolDescription ?? tom.Symbol}, " +
-                $"{tom.MaxTemperature:0}° / {tom.MinTemperature:0}°" +
-                (tom.Precipitation > 0 ? ", " + tom.Precipitation.ToString("0.#", CultureInfo.InvariantCulture) + " mm rain" : "");
+                $"Tomorrow: {tomorrow.SymbolDescription ?? tomorrow.Symbol}, " +
+                $"{tomorrow.MaxTemperature:0}° / {tomorrow.MinTemperature:0}°" +
+                (tomorrow.Precipitation > 0 ? ", " + tomorrow.Precipitation.ToString("0.#", CultureInfo.InvariantCulture) + " mm rain" : "");
             SaverTomorrow.IsVisible = true;
         }
     }

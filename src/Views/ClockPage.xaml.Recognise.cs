@@ -10,7 +10,7 @@ namespace ZENVIRIX.MAUIMobile.Views;
 public partial class ClockPage : ContentPage
 {
     // -- Auto-clock tuning ---------------------------------------------
-    readonly double _threshold = 0.45;
+    readonly double _threshold = FaceRecognitionService.DefaultMatchThreshold;
     /// <summary>
     /// Auto mode uses a lower threshold than the manual Scan path, which passes _threshold.
     /// </summary>
@@ -28,7 +28,7 @@ public partial class ClockPage : ContentPage
     /// Keyed by employee ID; entries are never removed except after a failed clock. Concurrent, as
     /// the frame thread writes it while the banner tick reads it.
     /// </summary>
-    readonly ConcurrentDictionary<long, DateTime> _lastAutoClockUtc = new();   // anti-thrash per worker
+    readonly ConcurrentDictionary<long, DateTime> _lastClockUtc = new();   // anti-thrash per worker
 
     // -- Smart recognition tuning --------------------------------------
     const double HoldSeconds = 2;                 // dwell inside the scan oval
@@ -179,7 +179,7 @@ public partial class ClockPage : ContentPage
             text = (name.Length > 0) ? name : $"Employee #{_seenEmployeeId}";
 
             // How long until this worker can clock again, and which way.
-            if (_lastAutoClockUtc.TryGetValue(_seenEmployeeId, out var lastUtc))
+            if (_lastClockUtc.TryGetValue(_seenEmployeeId, out var lastUtc))
             {
                 double rem = PerEmployeeLockoutSeconds - (now - lastUtc).TotalSeconds;
                 if (rem > 0)
@@ -260,7 +260,7 @@ public partial class ClockPage : ContentPage
         }
 
         // Same worker already clocked within the lockout window → say so plainly.
-        if (_lastAutoClockUtc.TryGetValue(m.EmployeeID, out DateTime lastUtc)
+        if (_lastClockUtc.TryGetValue(m.EmployeeID, out DateTime lastUtc)
             && (now - lastUtc).TotalSeconds < PerEmployeeLockoutSeconds)
         {
             int wait = (int)Math.Ceiling(PerEmployeeLockoutSeconds - (now - lastUtc).TotalSeconds);
@@ -304,7 +304,7 @@ public partial class ClockPage : ContentPage
         // meanwhile cannot start a second clock for this worker.
         CancelHold();
         _globalPauseUntilUtc = now.AddSeconds(GlobalPauseSeconds);
-        _lastAutoClockUtc[empId] = now;               // anti-thrash per worker
+        _lastClockUtc[empId] = now;               // anti-thrash per worker
         await DoClockAsync(empId);
     }
 
@@ -444,7 +444,7 @@ public partial class ClockPage : ContentPage
         {
             // A failed clock removes the lockout the hold just stamped, so the worker can try
             // again at once.
-            _lastAutoClockUtc.TryRemove(employeeId, out _);   // let this worker retry right away
+            _lastClockUtc.TryRemove(employeeId, out _);   // let this worker retry right away
             SetStatus("Clock failed - check you're online and signed in.");
             ShowResult("NOT CLOCKED", "Try again", "", "#E5484D", "Clock failed. Please try again.");
             return;
@@ -454,7 +454,7 @@ public partial class ClockPage : ContentPage
         // Stamp the clock time here, not only on Hold completion: the manual
         // Scan+Confirm path must open its own 60 s lockout, and RefreshSeen
         // reads the same dictionary for its "clock again in N s" banner.
-        _lastAutoClockUtc[employeeId] = DateTime.UtcNow;
+        _lastClockUtc[employeeId] = DateTime.UtcNow;
         // Falls back to the device's time when the server returns no timestamp for that action.
         DateTime at = (isOut ? res.ClockOutUtc : res.ClockInUtc) ?? DateTime.UtcNow;
         string time = at.ToLocalTime().ToString("HH:mm");

@@ -317,7 +317,7 @@ public partial class ClockPage : ContentPage
             "At least 4 digits. Needed to leave the clock screen - keep it from staff.");
         if (pin is null) return false;
         // Rejects fewer than 4 characters or any non-digit, e.g. "12a4" or "123".
-        if (pin.Length < 4 || !pin.All(char.IsDigit))
+        if (pin.Length < KioskService.MinPinLength || !pin.All(char.IsDigit))
         {
             await DisplayAlert("Kiosk", "The PIN must be at least 4 digits.", "OK");
             return false;

@@ -89,8 +89,8 @@ public partial class EmployeeEnrollmentPage : BaseContentPage
                     var hit = await _face.DetectFaceBoxAsync(frame, Camera.PreviewRotationDegrees, Camera.MirrorPreview);
                     if (hit is { } h)
                     {
-                        Camera.OrientedFrameSize = new SKSize(h.Item1, h.Item2);
-                        Camera.FaceBoxOriented = h.Item3;
+                        Camera.OrientedFrameSize = new SKSize(h.Width, h.Height);
+                        Camera.FaceBoxOriented = h.Box;
                     }
                     else Camera.FaceBoxOriented = null;
                 }

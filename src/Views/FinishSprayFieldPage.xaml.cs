@@ -71,13 +71,13 @@ public partial class FinishSprayFieldPage : BaseContentPage
         // A cleared or never-chosen picker has SelectedIndex -1; the bounds check turns that into
         // null, so an empty choice is passed on as null.
         long? eqId = EquipmentPicker.SelectedIndex >= 0 && EquipmentPicker.SelectedIndex < _equipment.Count
-            ? _equipment[EquipmentPicker.SelectedIndex].Id : (long?)null;
+            ? _equipment[EquipmentPicker.SelectedIndex].Id : null;
         long? opId = OperatorPicker.SelectedIndex >= 0 && OperatorPicker.SelectedIndex < _operators.Count
-            ? _operators[OperatorPicker.SelectedIndex].Id : (long?)null;
+            ? _operators[OperatorPicker.SelectedIndex].Id : null;
         // Picker indexes line up with WeatherOptions order, so the saved value is the option's Id,
         // not the index. Index 0 (Sunny) saves 1.
         int? weather = WeatherPicker.SelectedIndex >= 0 && WeatherPicker.SelectedIndex < WeatherOptions.Length
-            ? WeatherOptions[WeatherPicker.SelectedIndex].Id : (int?)null;
+            ? WeatherOptions[WeatherPicker.SelectedIndex].Id : null;
 
         // Navigation back happens only after the save completes; an exception here leaves the page
         // open.

@@ -227,7 +227,7 @@ public partial class FruitDetectionPage : BaseContentPage
 			return false;                         // Wait -> the user can try again when GPS arrives
 
 		var record = await _scouting.SaveRecordAsync(fieldId, _scouting.SelectedFieldName!,
-			null, null, null, null, EvalNotes(), null, null, fruitCount: _treeFruit);
+			null, null, null, null, TreeNotes(), null, null, fruitCount: _treeFruit);
 		// A photo is attached only when one was saved; the record itself is already stored by this
 		// point.
 		if (_treePhotoPath != null && _treePhotoName != null)
@@ -257,7 +257,7 @@ public partial class FruitDetectionPage : BaseContentPage
 	}
 
 	/// <summary>Scouting notes for a logged tree: how many photos went into the total.</summary>
-	private string EvalNotes() => $"Fruit detection - tree {_treeNumber} ({_treePhotos} photo"
+	private string TreeNotes() => $"Fruit detection - tree {_treeNumber} ({_treePhotos} photo"
 								  + (_treePhotos == 1 ? "" : "s") + ")";
 
 	/// <summary>Draw the detections as red boxes on a copy of the photo and show it.</summary>

@@ -88,7 +88,7 @@ public partial class MainPage : ContentPage
         }
         try
         {
-            // 1) Decode the bitmap once to get true decoded dimensions.
+            // Decode the bitmap once to get true decoded dimensions.
             int decodedW = 0, decodedH = 0;
             using (var bmpCheck = SkiaSharp.SKBitmap.Decode(e.JpegData))
             {
@@ -135,12 +135,12 @@ public partial class MainPage : ContentPage
                 {
                     totalW += d.Rect.Width;
                 }
-                // expose a simple average of widths (kept for compatibility)
+                // expose a simple average of widths
                 avgSize = totalW / trackedDetections.Count;
             }
             _vm.AverageFruitSize = avgSize;
 
-            // ---- PROJECTION MIGRATION: prepare overlay values ----
+            // Overlay values
             // Overlay accepts drawable detections; create a mapped list and push into overlay.
             preview.Overlay.NextTreeId = _treeCounter.TotalTrees + 1;
             preview.Overlay.TreeCount = _treeCounter.CurrentTreeCount;
@@ -154,8 +154,8 @@ public partial class MainPage : ContentPage
             var displayRectFromBmp = GetDisplayedImageRect(viewW, viewH, decodedW, decodedH);
 
             // scaling factors (model input -> displayed image) using the decoded bitmap's display rect
-            float scaleModelToDispX = displayRectFromBmp.Width / (float)ModelW;
-            float scaleModelToDispY = displayRectFromBmp.Height / (float)ModelH;
+            float scaleModelToDispX = displayRectFromBmp.Width / ModelW;
+            float scaleModelToDispY = displayRectFromBmp.Height / ModelH;
 
             // Map detections to overlay-space rectangles immediately (safe to pass to overlay)
             preview.Overlay.Detections = trackedDetections

@@ -1,5 +1,4 @@
 using Microsoft.Maui.Graphics;
-using AppColors = Microsoft.Maui.Graphics.Colors;
 
 namespace ZENVIRIX.MAUIMobile.Views
 {
@@ -12,10 +11,10 @@ namespace ZENVIRIX.MAUIMobile.Views
         public string Name { get; set; } = "";
         public string Subtitle { get; set; } = "";
         public string Status { get; set; } = "";
-        public Color StatusColor { get; set; } = AppColors.Gray;
-        public Color BorderColor { get; set; } = AppColors.Gray;
+        public Color StatusColor { get; set; } = Colors.Gray;
+        public Color BorderColor { get; set; } = Colors.Gray;
         public string FlowText { get; set; } = "";
-        public Color FlowColor { get; set; } = AppColors.Gray;
+        public Color FlowColor { get; set; } = Colors.Gray;
         public string ValvesHeader { get; set; } = "";
         public List<LineVm> Valves { get; set; } = [];
         public List<LineVm> Pumps { get; set; } = [];
@@ -30,7 +29,7 @@ namespace ZENVIRIX.MAUIMobile.Views
         public bool CanControl { get; set; }
         public bool IsPaused { get; set; }
         public string PauseResumeText { get; set; } = "";
-        public Color PauseResumeColor { get; set; } = AppColors.Gray;
+        public Color PauseResumeColor { get; set; } = Colors.Gray;
         public bool PauseResumeEnabled { get; set; }
 
         // content-identity key: everything the card result depends on.
@@ -60,7 +59,7 @@ namespace ZENVIRIX.MAUIMobile.Views
         public string Name { get; set; } = "";
         public string Subtitle { get; set; } = "";
         public string Status { get; set; } = "";
-        public Color StatusColor { get; set; } = AppColors.Gray;
+        public Color StatusColor { get; set; } = Colors.Gray;
         public string ErrorText { get; set; } = "";
         public bool HasError { get; set; }
         public string AlarmText { get; set; } = "";
@@ -75,6 +74,6 @@ namespace ZENVIRIX.MAUIMobile.Views
         /// <summary>
         /// Compared by ARGB hex, so equal colors from different instances count as unchanged.
         /// </summary>
-        public Color RightColor { get; set; } = AppColors.White;
+        public Color RightColor { get; set; } = Colors.White;
     }
 }

@@ -210,7 +210,7 @@ public partial class PumpHouseFertigationAssistantPage : BaseContentPage
             _history.Remove(pid);
 
         EmptyNote.Text = _data is { ValveProgram: { IsRunning: false } p }
-            ? $"{_data.ValveProgram.Name} isn't running - its {channels.Count} channel(s) are idle."
+            ? $"{p.Name} isn't running - its {channels.Count} channel(s) are idle."
             : $"{channels.Count} channel(s) in this valve program - none injecting or paused.";
         // With no data at all, this message replaces the program-state text set above.
         if (_data == null)
@@ -252,7 +252,7 @@ public partial class PumpHouseFertigationAssistantPage : BaseContentPage
                 .Where(s => !string.IsNullOrWhiteSpace(s))),
             Status = c.HasFault ? "ALARM" : c.Status.ToUpperInvariant(),
             StatusColor = c.HasFault ? Red : c.IsInjecting ? Green : Amber,
-            RequestedText = c.Requested is { } req ? Num(c.Requested) + " " + c.RequestedUnit : "-",
+            RequestedText = c.Requested is { } req ? Num(req) + " " + c.RequestedUnit : "-",
             ActualText = dosing is { } d ? Num(d) + " " + Unit(c.DosingRate, "L/m³") : "-",
             FlowText = flow is { } f ? Num(f) + " " + Unit(c.Flow, "L/h") : "-",
             EcText = ec is { } e ? Num(e) + " " + Unit(c.EC, "uS/cm") : "-",

@@ -155,13 +155,13 @@ public partial class PumpHouseOverviewPage : BaseContentPage
             : (long?)null;
         _cards.Clear();
         foreach (var c in fresh) _cards.Add(c);
-        var retry = firstId.HasValue
+        var topIndex = firstId.HasValue
             ? fresh.FindIndex(c => c.ProgramID == firstId.Value)
             : -1;
-        // The scroll is skipped when retry is 0, because the card is already at the top, or -1,
+        // The scroll is skipped when topIndex is 0, because the card is already at the top, or -1,
         // because the card that was at the top has gone.
-        if (retry > 0)
-            ProgramList.ScrollTo(retry, position: ScrollToPosition.Start, animate: false);
+        if (topIndex > 0)
+            ProgramList.ScrollTo(topIndex, position: ScrollToPosition.Start, animate: false);
     }
 
     // Just remember which card is at the top; never scrolls, so it can't
@@ -345,9 +345,7 @@ public partial class PumpHouseOverviewPage : BaseContentPage
                     TextColor = Colors.White,
                     VerticalOptions = LayoutOptions.Center
                 };
-                // This copies the loop variable into a local for the click handler.
-                var program = p;
-                start.Clicked += async (_, _) => await StartAsync(program);
+                start.Clicked += async (_, _) => await StartAsync(p);
                 row.Add(start, 1, 0);
             }
 

@@ -9,7 +9,7 @@ public partial class ScoutingRecordEntryPage : BaseContentPage
 {
     private readonly ScoutingAssistantViewModel _vm;
     private readonly AvocadoDamageClassifier _classifier;
-    private (string FilePath, string RelativeTitle)? _capturedPhoto;
+    private (string FilePath, string FileName)? _capturedPhoto;
     private DamageClassification? _aiPrediction;
 
     public ScoutingRecordEntryPage(ScoutingAssistantViewModel vm, AvocadoDamageClassifier classifier)
@@ -74,7 +74,7 @@ public partial class ScoutingRecordEntryPage : BaseContentPage
         // the save returns.
         if (_capturedPhoto is { } photo)
         {
-            await _vm.AddPhotoToRecordAsync(syncId, photo.FilePath, photo.RelativeTitle);
+            await _vm.AddPhotoToRecordAsync(syncId, photo.FilePath, photo.FileName);
         }
 
         await Shell.Current.GoToAsync("..");

@@ -1,6 +1,5 @@
 namespace ZENVIRIX.MAUIMobile.Views;
 
-using System.Collections;
 using System.Reflection;
 using ZENVIRIX.MAUIMobile.Models;
 using ZENVIRIX.MAUIMobile.Services;
@@ -45,13 +44,9 @@ public partial class StartPage : BaseContentPage
                 continue;
             }
 
-            // Copied into locals so each tile's click handler captures its own page rather than
-            // sharing the loop variable.
-            string destinationPage = page;
-            string buttonTitle = title;
             Button tile = new()
             {
-                Text = buttonTitle,
+                Text = title,
                 FontSize = 20,
                 FontAttributes = FontAttributes.Bold,
                 WidthRequest = 280,
@@ -63,7 +58,7 @@ public partial class StartPage : BaseContentPage
             };
 
             tile.Clicked += async (object? _, EventArgs _) =>
-                await Shell.Current.GoToAsync("//StartPage/" + destinationPage);
+                await Shell.Current.GoToAsync("//StartPage/" + page);
             TvTiles.Children.Add(tile);
             // Remembers the first permitted tile so D-pad focus lands on a visible button; stays
             // null when the user can open no tile.
@@ -182,7 +177,7 @@ public partial class StartPage : BaseContentPage
     {
         // Reads the AssemblyMetadata entry keyed "AppVersionCode"; returns an empty string when it
         // is absent, which the caller's TryParse rejects.
-        return Enumerable.FirstOrDefault<AssemblyMetadataAttribute>(Enumerable.Cast<AssemblyMetadataAttribute>((IEnumerable)typeof(StartPage).Assembly.GetCustomAttributes(typeof(AssemblyMetadataAttribute), false)), (Func<AssemblyMetadataAttribute, bool>)(a => a.Key == "AppVersionCode"))?.Value ?? "";
+        return typeof(StartPage).Assembly.GetCustomAttributes(typeof(AssemblyMetadataAttribute), false).Cast<AssemblyMetadataAttribute>().FirstOrDefault(a => a.Key == "AppVersionCode")?.Value ?? "";
     }
 
     private async void OnUpdateClicked(object sender, EventArgs e)
@@ -216,12 +211,11 @@ public partial class StartPage : BaseContentPage
             this.SyncStatusLabel.Text = "Syncing…";
             try
             {
-                bool onWifi = ((IEnumerable<ConnectionProfile>)Connectivity.Current.ConnectionProfiles).Contains<ConnectionProfile>(ConnectionProfile.WiFi);
+                bool onWifi = Connectivity.Current.ConnectionProfiles.Contains(ConnectionProfile.WiFi);
                 bool allowMeteredPhotos = onWifi;
-                // Non-short-circuit & is harmless here; the pending-photos query only runs when
-                // off Wi-Fi and prompting is allowed, so the alert never appears with nothing to
-                // send.
-                if (!onWifi & promptForMeteredPhotos && await this._photoSyncService.HasPendingPhotosAsync())
+                // The pending-photos query only runs when off Wi-Fi and prompting is allowed, so
+                // the alert never appears with nothing to send.
+                if (!onWifi && promptForMeteredPhotos && await this._photoSyncService.HasPendingPhotosAsync())
                     allowMeteredPhotos = await this.DisplayAlert("Sync photos?", "You're not on Wi-Fi. Scouting photos can be large - sync them now using mobile data, or wait until you're back on Wi-Fi?", "Sync now", "Wait for Wi-Fi");
                 
                 // All downloads and uploads start together and are awaited as one; a failure in
@@ -249,25 +243,22 @@ public partial class StartPage : BaseContentPage
                 // what was queued before syncing.
                 int queuedPoints = await this.GetQueuedLocationPointCountAsync();
                 string locationStatus = queuedPoints == 0 ? "all location tracking synced" : $"{queuedPoints} location point(s) still queued (offline)";
-                var pendingPhotos = await this._store.GetPendingPhotosAsync();
-                int pendingPhotos2 = pendingPhotos.Count;
-                string str;
-                if (pendingPhotos2 == 0)
+                int pendingPhotoCount = (await this._store.GetPendingPhotosAsync()).Count;
+                string photoStatus;
+                if (pendingPhotoCount == 0)
                 {
-                    str = "all photos synced";
+                    photoStatus = "all photos synced";
                 }
                 else if (onWifi || allowMeteredPhotos)
                 {
-                    // ReSharper disable once HeapView.BoxingAllocation
-                    str = $"{pendingPhotos2} photo(s) still queued (upload retrying)";
+                    photoStatus = $"{pendingPhotoCount} photo(s) still queued (upload retrying)";
                 }
                 else
                 {
-                    // ReSharper disable once HeapView.BoxingAllocation
-                    str = $"{pendingPhotos2} photo(s) waiting for Wi-Fi";
+                    photoStatus = $"{pendingPhotoCount} photo(s) waiting for Wi-Fi";
                 }
 
-                this.SyncStatusLabel.Text = "Synced " + DateTime.Now.ToString("HH:mm") + ": " + instructions.Count + " open instruction(s), " + blocks.Count + " block(s), " + equipment.Count + " equipment, " + scoutingMeta.Fields.Count + " field(s) for scouting, " + locationStatus + ", " + str + " – ready to work offline";
+                this.SyncStatusLabel.Text = "Synced " + DateTime.Now.ToString("HH:mm") + ": " + instructions.Count + " open instruction(s), " + blocks.Count + " block(s), " + equipment.Count + " equipment, " + scoutingMeta.Fields.Count + " field(s) for scouting, " + locationStatus + ", " + photoStatus + " – ready to work offline";
 
             }
             catch (Exception)
@@ -292,8 +283,8 @@ public partial class StartPage : BaseContentPage
         foreach (SpraySessionRecord session in await this._store.GetUnsyncedSessionsAsync())
             queued += (await this._store.GetUnsyncedFixesAsync(session.Id)).Count;
 
-        foreach (FieldWorkSessionRecord saveLog in await this._store.GetUnsyncedFieldWorkSessionsAsync())
-            queued += (await this._store.GetUnsyncedFixesAsync(saveLog.Id)).Count;
+        foreach (FieldWorkSessionRecord fieldWorkSession in await this._store.GetUnsyncedFieldWorkSessionsAsync())
+            queued += (await this._store.GetUnsyncedFixesAsync(fieldWorkSession.Id)).Count;
 
         return queued;
     }
