@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using Microsoft.Maui.Controls;
 using Color = Microsoft.Maui.Graphics.Color;
 using Colors = Microsoft.Maui.Graphics.Colors;
