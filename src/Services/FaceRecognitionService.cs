@@ -156,7 +156,7 @@ public class FaceRecognitionService : IDisposable
                 using var srcImg = SKBitmap.Decode(jpegData);
                 if (srcImg == null) return null;
                 using var oriented = ApplyOrientation(srcImg, rotationDegrees, mirror);
-                var det = DetectLargestFace(oriented);
+                var det = DetectMostConfidentFace(oriented);
                 using var faceInput = GetFaceInput112(oriented, det);
                 var tensor = Preprocess(faceInput);
                 using var results = _session.Run(new[]
@@ -194,7 +194,7 @@ public class FaceRecognitionService : IDisposable
                 using var srcImg = SKBitmap.Decode(jpegData);
                 if (srcImg == null) return ((int, int, SKRect)?)null;
                 using var oriented = ApplyOrientation(srcImg, rotationDegrees, mirror);
-                var det = DetectLargestFace(oriented);
+                var det = DetectMostConfidentFace(oriented);
                 if (det == null) return ((int, int, SKRect)?)null;
                 var b = det.Box;
                 return (oriented.Width, oriented.Height, new SKRect(b.Left, b.Top, b.Right, b.Bottom));
@@ -252,7 +252,7 @@ public class FaceRecognitionService : IDisposable
                 using var srcImg = SKBitmap.Decode(jpegData);
                 if (srcImg == null) return null;
                 using var oriented = ApplyOrientation(srcImg, rotationDegrees, mirror);
-                var det = DetectLargestFace(oriented);
+                var det = DetectMostConfidentFace(oriented);
                 var result = new RecognizeResult
                 {
                     Width = oriented.Width,
@@ -324,7 +324,7 @@ public class FaceRecognitionService : IDisposable
     // INVERTED to map detector px -> upright-frame px:
     //     frame = (det - offset) / scale,  scale = min(DetSize/W, DetSize/H),
     //     offset = (DetSize - W*scale) / 2
-    private FaceDetection? DetectLargestFace(SKBitmap img)
+    private FaceDetection? DetectMostConfidentFace(SKBitmap img)
     {
         if (_det == null || _detInput == null) return null;
         try
@@ -372,42 +372,42 @@ public class FaceRecognitionService : IDisposable
                 var t = r.AsTensor<float>();
                 // Outputs are keyed by row count, so two outputs with the same row count and width
                 // overwrite each other; the last one enumerated wins.
-                var sz = t.Dimensions[0];
-                var arm = t.Dimensions.Length > 1 ? t.Dimensions[1] : 1;
-                if (arm == 1) score[sz] = t.ToArray();
-                else if (arm == 4) bbox[sz] = t.ToArray();
-                else if (arm == 10) kps[sz] = t.ToArray();
+                var rows = t.Dimensions[0];
+                var width = t.Dimensions.Length > 1 ? t.Dimensions[1] : 1;
+                if (width == 1) score[rows] = t.ToArray();
+                else if (width == 4) bbox[rows] = t.ToArray();
+                else if (width == 10) kps[rows] = t.ToArray();
             }
 
             float bestScore = DetScoreThreshold;
-            float minCol = 0, minRow = 0, maxCol = 0, maxRow = 0;
+            float bestX1 = 0, bestY1 = 0, bestX2 = 0, bestY2 = 0;
             SKPoint[]? bestKps = null;
             bool found = false;
 
-            foreach (var S in DetStrides)
+            foreach (var stride in DetStrides)
             {
-                // SIZE is the feature-map side for this stride: 640/8 = 80, 640/16 = 40, 640/32 =
-                // 20 cells; SIZE2 = SIZE*SIZE*2 is 12800, 3200 or 800 rows, the key the outputs
+                // side is the feature-map side for this stride: 640/8 = 80, 640/16 = 40, 640/32 =
+                // 20 cells; anchorRows = side*side*2 is 12800, 3200 or 800 rows, the key the outputs
                 // were filed under.
-                int SIZE = DetSize / S;
-                int SIZE2 = SIZE * SIZE * DetAnchors;
+                int side = DetSize / stride;
+                int anchorRows = side * side * DetAnchors;
 
                 // A stride whose score or box output is absent is skipped rather than failing the
                 // whole detection.
-                if (!score.TryGetValue(SIZE2, out var scores) || !bbox.TryGetValue(SIZE2, out var bboxPred))
+                if (!score.TryGetValue(anchorRows, out var scores) || !bbox.TryGetValue(anchorRows, out var bboxPred))
                     continue;
-                bool hasKps = kps.TryGetValue(SIZE2, out var kpsFlat);
+                bool hasKps = kps.TryGetValue(anchorRows, out var kpsFlat);
 
-                for (int row = 0; row < SIZE; row++)
+                for (int row = 0; row < side; row++)
                 {
-                    for (int col = 0; col < SIZE; col++)
+                    for (int col = 0; col < side; col++)
                     {
                         for (int ai = 0; ai < DetAnchors; ai++)
                         {
                             // Index of anchor ai in cell (row,col), matching the (row,col,anchor)
-                            // layout; e.g. stride 8 gives SIZE 80, so cell (1,2) anchor 1 is
+                            // layout; e.g. stride 8 gives side 80, so cell (1,2) anchor 1 is
                             // (1*80+2)*2+1 = 165.
-                            int idx = (row * SIZE + col) * DetAnchors + ai;
+                            int idx = (row * side + col) * DetAnchors + ai;
                             float conf = scores[idx];
                             // bestScore starts at DetScoreThreshold and rises with every accepted
                             // anchor, so only a strictly higher score replaces the current face;
@@ -415,13 +415,13 @@ public class FaceRecognitionService : IDisposable
                             // is the most confident face, not the largest box.
                             if (conf <= bestScore) continue;
 
-                            float cellCol = col * S;
-                            float cellRow = row * S;
+                            float cellCol = col * stride;
+                            float cellRow = row * stride;
 
-                            float l = bboxPred[idx * 4 + 0] * S;
-                            float t = bboxPred[idx * 4 + 1] * S;
-                            float r = bboxPred[idx * 4 + 2] * S;
-                            float b = bboxPred[idx * 4 + 3] * S;
+                            float l = bboxPred[idx * 4 + 0] * stride;
+                            float t = bboxPred[idx * 4 + 1] * stride;
+                            float r = bboxPred[idx * 4 + 2] * stride;
+                            float b = bboxPred[idx * 4 + 3] * stride;
 
                             float x1 = cellCol - l;
                             float y1 = cellRow - t;
@@ -429,10 +429,10 @@ public class FaceRecognitionService : IDisposable
                             float y2 = cellRow + b;
 
                             bestScore = conf;
-                            minCol = x1;
-                            minRow = y1;
-                            maxCol = x2;
-                            maxRow = y2;
+                            bestX1 = x1;
+                            bestY1 = y1;
+                            bestX2 = x2;
+                            bestY2 = y2;
 
                             // Landmarks are read only when the kps output is long enough for this
                             // anchor; otherwise bestKps is reset so stale landmarks from a weaker
@@ -444,8 +444,8 @@ public class FaceRecognitionService : IDisposable
                                 {
                                     int kIdx = idx * 10 + (i * 2);
                                     kp5[i] = new SKPoint(
-                                        cellCol + kpsFlat[kIdx] * S,
-                                        cellRow + kpsFlat[kIdx + 1] * S
+                                        cellCol + kpsFlat[kIdx] * stride,
+                                        cellRow + kpsFlat[kIdx + 1] * stride
                                     );
                                 }
                                 bestKps = kp5;
@@ -464,8 +464,8 @@ public class FaceRecognitionService : IDisposable
             if (!found) return null;
 
             // Invert the letterbox transform: frame = (det - offset) / scale.
-            float x1f = (minCol - offX) / scale, y1f = (minRow - offY) / scale;
-            float x2f = (maxCol - offX) / scale, y2f = (maxRow - offY) / scale;
+            float x1f = (bestX1 - offX) / scale, y1f = (bestY1 - offY) / scale;
+            float x2f = (bestX2 - offX) / scale, y2f = (bestY2 - offY) / scale;
             // Left/top are clamped to the last pixel and right/bottom to the size, so the box
             // always lies inside the image; boxes under 8 px on a side are discarded as noise.
             int x1c = (int)Math.Clamp(x1f, 0, img.Width - 1), y1c = (int)Math.Clamp(y1f, 0, img.Height - 1);

@@ -109,9 +109,9 @@ public static class GeoPolygon
 
     /// <summary>
     /// Finds the nearest point on a polyline along with additional metadata.
-    /// (CrossTrackSignedMeters: sign of the offset, positive = right of the travel direction, negative = left.)
+    /// (CrossTrackSign: sign of the offset, positive = right of the travel direction, negative = left.)
     /// </summary>
-    public static (double X, double Y, double CrossTrackAbsMeters, double ArcLengthMeters, double CrossTrackSignedMeters) NearestPointOnPolyline(
+    public static (double X, double Y, double CrossTrackAbsMeters, double ArcLengthMeters, double CrossTrackSign) NearestPointOnPolyline(
         IReadOnlyList<(double X, double Y)> polyline, double px, double py)
     {
         double minDist = double.MaxValue;

@@ -2,7 +2,7 @@ namespace ZENVIRIX.MAUIMobile.Services;
 
 /// <summary>
 /// Smooths noisy GPS readings before they are consumed by the guidance logic
-/// (or persisted as [FixRecord]): rejects GPS jumps, exponentially smooths
+/// (or persisted as [SprayFixRecord]): rejects GPS jumps, exponentially smooths
 /// position and speed, and filters out heading noise on straight rows.
 /// </summary>
 public class GpsSmoother
@@ -88,7 +88,7 @@ public class GpsSmoother
     }
 
     /// <summary>
-    /// True if this fix should be persisted as a [FixRecord]: always when the
+    /// True if this fix should be persisted as a [SprayFixRecord]: always when the
     /// heading changed relative to the last saved fix, otherwise at most once
     /// per StraightLogIntervalSeconds while driving straight.
     /// </summary>

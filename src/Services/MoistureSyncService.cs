@@ -26,10 +26,10 @@ namespace ZENVIRIX.MAUIMobile.Services
                 return false;
             }
             // Token is non-null here because IsLoggedIn was checked just above.
-            var synced = await _apiClient.SubmitMoistureReadingAsync(_session.ServerUrl, _session.Token!.Value, record.Lat, record.Lon, record.Value);
+            var readingId = await _apiClient.SubmitMoistureReadingAsync(_session.ServerUrl, _session.Token!.Value, record.Lat, record.Lon, record.Value);
             // Null means the server didn't accept the reading; the record stays unsynced and is
             // tried again on the next pass.
-            if (synced is null)
+            if (readingId is null)
             {
                 return false;
             }

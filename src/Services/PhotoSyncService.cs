@@ -57,7 +57,7 @@ public class PhotoSyncService {
                 // ServerActivityId hasn't resolved yet simply waits for a later
                 // sync pass to retry this photo.
                 long? scoutingActivityId = (await _store.GetScoutingRecordAsync(scoutingLocalId))?
-                    .ServerActivityId is long id ? id : null;
+                    .ServerActivityId;
                 if (scoutingActivityId is not { } actId) return false;
                 // The attachment endpoint takes base64, which is about 4/3 of the byte size; for
                 // example, a 3 MB photo becomes a 4 MB string.

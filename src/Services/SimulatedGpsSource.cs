@@ -113,12 +113,12 @@ public class SimulatedGpsSource : IGpsSource
             // Compares the mean row width of the first and last fifth of the rows, with at least
             // one row each. 12 rows compare 2 against 2.
             int edgeCount = Math.Max(1, extents.Count / 5);
-            double leftMean = extents.Take(edgeCount).Average(r => r.Right - r.Left);
-            double rightMean = extents.TakeLast(edgeCount).Average(r => r.Right - r.Left);
+            double nearMean = extents.Take(edgeCount).Average(r => r.Right - r.Left);
+            double farMean = extents.TakeLast(edgeCount).Average(r => r.Right - r.Left);
 
             // Reversing flips which end is passed first, so the tractor starts where the rows are
             // more than 30% wider.
-            if (rightMean > leftMean * 1.3)
+            if (farMean > nearMean * 1.3)
             {
                 extents.Reverse();
             }
@@ -134,7 +134,7 @@ public class SimulatedGpsSource : IGpsSource
         }
 
         // Straight approach leading into the head of the first pass.
-        var path = new List<(double U, double V, double MaxSpeedKmh)>();
+        var path = new List<(double U, double V, double SpeedKmh)>();
 
         var first = extents[0];
         // The approach starts 45 m outside the first pass's left end on the same row. It is always
@@ -218,7 +218,7 @@ public class SimulatedGpsSource : IGpsSource
     /// </summary>
     private static double ComputeLongestEdgeAngle(List<(double X, double Y)> polygon)
     {
-        double bestLength = -1d;
+        double bestLengthSq = -1d;
         double bestAngle = 0d;
 
         for (int i = 0; i < polygon.Count; i++)
@@ -231,9 +231,9 @@ public class SimulatedGpsSource : IGpsSource
 
             // Comparing squared lengths avoids a square root and picks the same edge. On equal
             // lengths the first edge wins.
-            if (lengthSq > bestLength)
+            if (lengthSq > bestLengthSq)
             {
-                bestLength = lengthSq;
+                bestLengthSq = lengthSq;
                 bestAngle = Math.Atan2(dV, dU);
             }
         }
@@ -267,7 +267,7 @@ public class SimulatedGpsSource : IGpsSource
     /// along the straight line between them, pushed outward by a half-sine bulge of
     /// <paramref name="radius"/>, all at the turn speed.
     /// </summary>
-    private static void AddHeadlandTurn(List<(double U, double V, double MaxSpeedKmh)> path,
+    private static void AddHeadlandTurn(List<(double U, double V, double SpeedKmh)> path,
         double fromU, double fromV, double toU, double toV, bool wasLeftToRight,
         double radius, double turnSpeedKmh)
     {
@@ -340,7 +340,7 @@ public class SimulatedGpsSource : IGpsSource
         DateTimeOffset simulatedTime = DateTimeOffset.UtcNow;
 
         // Four fixes per real second, each advancing the simulated clock by one second.
-        using var timer = new PeriodicTimer(TimeSpan.FromSeconds(0.25));
+        using var timer = new PeriodicTimer(TimeSpan.FromSeconds(TickSeconds / WallClockSpeedMultiplier));
 
         while (!token.IsCancellationRequested)
         {

@@ -34,7 +34,7 @@ namespace ZENVIRIX.MAUIMobile.Services
         {
             // Detections below the confidence floor are dropped here, so they can neither start
             // nor extend a track.
-            var raw = detections
+            var confident = detections
                 .Where(d => d.Confidence >= MinTrackConfidence)
                 .ToList();
 
@@ -51,7 +51,7 @@ namespace ZENVIRIX.MAUIMobile.Services
 
             // Detections are taken in list order, so an earlier detection can claim a track that a
             // later one would have fitted better.
-            foreach (var det in raw)
+            foreach (var det in confident)
             {
                 Track best = null;
                 // Starting from 0 means a passing pair whose distance penalty outweighs its IoU
@@ -107,8 +107,7 @@ namespace ZENVIRIX.MAUIMobile.Services
             var result = new List<Detection>(_tracks.Count);
             foreach (var tr in _tracks)
             {
-                var d = tr.ToDetection();
-                result.Add(d);
+                result.Add(tr.ToDetection());
             }
 
 
@@ -207,10 +206,8 @@ namespace ZENVIRIX.MAUIMobile.Services
             var (cx, cy) = Center(d.Rect);
 
             // velocity estimate
-            float vx = cx - _lastCx;
-            float vy = cy - _lastCy;
-            Vx = vx;
-            Vy = vy;
+            Vx = cx - _lastCx;
+            Vy = cy - _lastCy;
 
             _lastCx = cx;
             _lastCy = cy;

@@ -59,8 +59,7 @@ namespace ZENVIRIX.MAUIMobile.Services
                 }
                 if (count > 0)
                 {
-                    var avg = sum / count;
-                    _treeAvgSizes.Add(avg);
+                    _treeAvgSizes.Add(sum / count);
                 }
 
                 // Retiring ids into _seenIds keeps a track that persists into the next tree from

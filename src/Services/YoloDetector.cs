@@ -200,7 +200,7 @@ namespace ZENVIRIX.MAUIMobile.Services
         /// </summary>
         private static List<Detection> RotateDetectionsBackFromClockwise(List<Detection> detections)
         {
-            const float s = 640f;
+            const float s = ModelW;
             for (int i = 0; i < detections.Count; i++)
             {
                 var d = detections[i];
