@@ -38,7 +38,7 @@ public class FieldWorkAssistantViewModel : INotifyPropertyChanged
     private GuidanceResult? _lastGuidance;
     private bool _wasInsideBlockForGuidance;
     private double _areaAtLastRefillHa;
-    private (double lat, double lon)? _lastDrivePoint;
+    private (double X, double Y)? _lastDrivePoint;
     private List<FarmSyncBlockShape> _blockShapes = new();
 
     /// <summary>
@@ -434,7 +434,7 @@ public class FieldWorkAssistantViewModel : INotifyPropertyChanged
                 SelectedBlockBoundary,
                 // One working width between passes.
                 WorkingWidthM,
-                // 8 m/s driving speed.
+                // 8 km/h driving speed.
                 8);
             // Completion stops tracking only while still simulating, so a manual stop before
             // completion makes this a no-op.
@@ -727,7 +727,7 @@ public class FieldWorkAssistantViewModel : INotifyPropertyChanged
         OnPropertyChanged(nameof(HeadingLetter));
         OnPropertyChanged(nameof(GpsStatus));
         OnPropertyChanged(nameof(AvgSpeedLabel));
-        OnPropertyChanged(nameof(SprayedMeters));
+        OnPropertyChanged(nameof(CoveredMeters));
         OnPropertyChanged(nameof(AreaCoveredHa));
         OnPropertyChanged(nameof(AreaLabel));
         OnPropertyChanged(nameof(PassProgressLabel));
@@ -823,17 +823,17 @@ public class FieldWorkAssistantViewModel : INotifyPropertyChanged
         }
     }
 
-    public double SprayedMeters => _guidance.CoveredLengthMeters;
+    public double CoveredMeters => _guidance.CoveredLengthMeters;
 
     // m x m = m^2, /10,000 -> ha
-    public double AreaCoveredHa => SprayedMeters * WorkingWidthM / 10000;
+    public double AreaCoveredHa => CoveredMeters * WorkingWidthM / 10000;
     public string AreaLabel => $"{AreaCoveredHa:F2} ha";
 
     public string PassProgressLabel =>
         IsCapturingReference ? "recording reference pass…"
         : _lastGuidance is { } g ? $"{g.ProgressFraction * 100:F0}% of pass {g.PassIndex} (≈{g.PassLengthMeters:F0} m)"
         : "—";
-    public string DistanceLabel => SprayedMeters >= 1000 ? $"{SprayedMeters / 1000:F2} km" : $"{SprayedMeters:F0} m";
+    public string DistanceLabel => CoveredMeters >= 1000 ? $"{CoveredMeters / 1000:F2} km" : $"{CoveredMeters:F0} m";
 
     public string HeadingLetter
     {
@@ -842,7 +842,7 @@ public class FieldWorkAssistantViewModel : INotifyPropertyChanged
             string[] dirs = { "N", "NE", "E", "SE", "S", "SW", "W", "NW" };
             // Rounding to the nearest 45° sector; the modulo maps 360 (and anything rounding to 8)
             // back to N. A negative heading would give a negative index.
-            return dirs[(int)Math.Round(HeadingDeg / 45) % 8];
+            return dirs[(int)Math.Round(HeadingDeg / 45) % dirs.Length];
         }
     }
 
@@ -929,9 +929,8 @@ public class FieldWorkAssistantViewModel : INotifyPropertyChanged
     {
         if (_lastDrivePoint is { } last)
         {
-            // The tuple fields are named lat/lon but hold local X and Y meters here.
-            var dx = x - last.lat;
-            var dy = y - last.lon;
+            var dx = x - last.X;
+            var dy = y - last.Y;
             // Example: a 1 m move is skipped, a 2 m move is added; the distance is always measured
             // from the last added point, so slow creeping is still recorded once it totals 1.5 m.
             if (Math.Sqrt(dx * dx + dy * dy) < 1.5) return;

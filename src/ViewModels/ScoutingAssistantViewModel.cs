@@ -262,12 +262,12 @@ public class ScoutingAssistantViewModel : INotifyPropertyChanged
     private void UpdateElapsedLabel()
     {
         if (!_isWalking) { ElapsedLabel = "00:00"; return; }
-        var e = DateTime.UtcNow - _walkStartUtc;
+        var elapsed = DateTime.UtcNow - _walkStartUtc;
         // TotalHours is used so walks longer than a day keep counting up, for example 26:03:09,
         // while walks under an hour show only minutes and seconds.
-        ElapsedLabel = e.TotalHours >= 1
-            ? $"{(int)e.TotalHours:D2}:{e.Minutes:D2}:{e.Seconds:D2}"
-            : $"{e.Minutes:D2}:{e.Seconds:D2}";
+        ElapsedLabel = elapsed.TotalHours >= 1
+            ? $"{(int)elapsed.TotalHours:D2}:{elapsed.Minutes:D2}:{elapsed.Seconds:D2}"
+            : $"{elapsed.Minutes:D2}:{elapsed.Seconds:D2}";
     }
 
     // ──────────────────────────────────────────────────────────
@@ -352,8 +352,8 @@ public class ScoutingAssistantViewModel : INotifyPropertyChanged
             LocalFilePath = localFilePath,
             FileName = fileName,
             BlockId = SelectedFieldId,          // persisted region ID
-            Lat = HasFix ? CurrentLat : (double?)null,
-            Lon = HasFix ? CurrentLon : (double?)null,
+            Lat = HasFix ? CurrentLat : null,
+            Lon = HasFix ? CurrentLon : null,
             CreatedAtUtc = DateTime.UtcNow
         };
 

@@ -661,7 +661,7 @@ public class SprayAssistantViewModel : INotifyPropertyChanged
         get
         {
             string[] dirs = { "N", "NE", "E", "SE", "S", "SW", "W", "NW" };
-            return dirs[(int)Math.Round(HeadingDeg / 45) % 8];
+            return dirs[(int)Math.Round(HeadingDeg / 45) % dirs.Length];
         }
     }
 
