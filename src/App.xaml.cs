@@ -1,8 +1,6 @@
 #nullable disable
-using System.CodeDom.Compiler;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
-using Microsoft.Maui.Controls.Xaml;
 
 namespace ZENVIRIX.MAUIMobile;
 

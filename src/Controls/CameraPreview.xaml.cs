@@ -1,6 +1,4 @@
 using Camera.MAUI;
-using ZENVIRIX.MAUIMobile.Controls;
-using ZENVIRIX.MAUIMobile.Models;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Graphics;
@@ -272,7 +270,7 @@ public partial class CameraPreview : ContentView
 
         try
         {
-            var totalSw = Stopwatch.StartNew();
+            var captureSw = Stopwatch.StartNew();
             byte[]? jpegBytes;
 
             if (IsTestMode)
@@ -300,10 +298,8 @@ public partial class CameraPreview : ContentView
                     return;
                 }
 
-                var jpegStream = await takeTask;
-
                 // Disposes the returned stream on every exit path, including the null check below.
-                await using var _ = jpegStream;
+                await using var jpegStream = await takeTask;
 
                 if (jpegStream == null)
                 {
@@ -316,7 +312,7 @@ public partial class CameraPreview : ContentView
                 jpegBytes = ms.ToArray();
             }
 
-            var captureMs = totalSw.Elapsed.TotalMilliseconds;
+            var captureMs = captureSw.Elapsed.TotalMilliseconds;
 
             if (jpegBytes == null || jpegBytes.Length == 0)
             {
